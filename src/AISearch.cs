@@ -40,7 +40,9 @@ internal class Role {
 }
 
 internal static class U {
-    public static void Note(string where, Exception ex) {
+    // The program's version, shown in the usage log, PDF properties and the FACTS window.
+    public const string Version = "1.37.0";
+    public static void Note(string where, Exception ex = null) {
         try {
             string f = Path.Combine(AppData, "problems.log");
             // Past about 200 KB the log is deleted and begins again with this entry, so it never

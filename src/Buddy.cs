@@ -29,7 +29,7 @@ namespace CyreVan.AISearch
             public string Label;
             public Action Act;
             public bool Primary;
-            public Choice(string label, Action act, bool primary) { Label = label; Act = act; Primary = primary; }
+            public Choice(string label, Action act, bool primary = false) { Label = label; Act = act; Primary = primary; }
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -825,7 +825,7 @@ namespace CyreVan.AISearch {
             demoName = name;
             Usage.Track("demo", string.Join(", ", roles.Select(r => r.Nice)), "");
             var s = new RunSlot { Roles = roles, Name = name, IsDemo = true, Base = name + "  ·  demo, no AI used" };
-            foreach (var r in roles) s.Items.Add(new ReviewRows.Item { Role = r, Tint = RoleTint(r), State = RunState.Waiting, Status = "Waiting in line" });
+            foreach (var r in roles) s.Items.Add(new ReviewRows.Item { Role = r, Tint = RoleTint(r), State = RunState.Idle, Status = "Waiting in line" });
             s.Head = "Demo: running " + (roles.Count == 1 ? "the " + roles[0].Nice + " search" : roles.Count + " AI Searches");
             s.Line = s.Base;
             s.Lines.Add(new KeyValuePair<string, int>("Demo mode: sample documents and the Riverside Clinic sample reports. Nothing is sent to an AI.", 1));
@@ -862,7 +862,7 @@ namespace CyreVan.AISearch {
                 // A demo row counts as saved only when a written file ends with " - <role
                 // Nice>.html". Roles without a sample report end up marked Fail.
                 var f = saved.FirstOrDefault(p => p.EndsWith(" - " + it.Role.Nice + ".html", StringComparison.Ordinal));
-                it.Value = 1; it.State = cancelled ? RunState.Cancelled : f != null ? RunState.Ok : RunState.Fail;
+                it.Value = 1; it.State = cancelled ? RunState.Cancelled : f != null ? RunState.Saved : RunState.Failed;
                 it.File = f; it.Status = cancelled ? "Cancelled" : f != null ? "Ready  ·  sample report" : "No sample report in this build";
             }
             s.Ok = saved.Count; s.Cancelled = cancelled; bool any = saved.Count > 0;

@@ -63,7 +63,7 @@ namespace CyreVan.AISearch {
                 return null;
             });
             test("Usage log: the note the sheet reads", delegate {
-                if (!Usage.Url.StartsWith("https://script.google.com/macros/s/") || !Usage.Url.EndsWith("/exec")) return "log address malformed";
+                if (!Usage.LogUrl.StartsWith("https://script.google.com/macros/s/") || !Usage.LogUrl.EndsWith("/exec")) return "log address malformed";
                 Dictionary<string, object> ev = U.Obj(U.Json.DeserializeObject(Usage.Body(
                     new List<Dictionary<string, object>> { new Dictionary<string, object> {
                         { "t", "2026-12-02T15:00:00Z" }, { "e", "report saved" },
@@ -104,7 +104,7 @@ namespace CyreVan.AISearch {
                     return "row updates wrong: " + string.Join(",", seen);
                 // Tone values map states to row colours. Skipped and Cancelled share tone 0 with
                 // no colour of their own.
-                if (RunStates.Tone(RunState.Waiting) != 1 || RunStates.Tone(RunState.Saved) != 2 ||
+                if (RunStates.Tone(RunState.Idle) != 1 || RunStates.Tone(RunState.Saved) != 2 ||
                     RunStates.Tone(RunState.Failed) != 3 || RunStates.Tone(RunState.Skipped) != 0 ||
                     RunStates.Tone(RunState.Cancelled) != 0) return "row colours changed";
                 return null;

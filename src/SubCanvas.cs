@@ -121,7 +121,7 @@ namespace CyreVan.AISearch
 
         // A filled/stroked rectangle given visible top-left x,y (y-down).
         public void Rect(float vx, float vy, float w, float h,
-                         int fill, int stroke, float lineW)
+                         int fill, int stroke = -1, float lineW = 0.6f)
         {
             float x0, y0, x1, y1;
             Map(vx, vy, out x0, out y0);
@@ -143,7 +143,7 @@ namespace CyreVan.AISearch
             PdfEdit.FPDFPage_InsertObject(Page, o);
         }
 
-        public void Line(float vx1, float vy1, float vx2, float vy2, int color, float lineW)
+        public void Line(float vx1, float vy1, float vx2, float vy2, int color, float lineW = 0.6f)
         {
             float x0, y0, x1, y1;
             Map(vx1, vy1, out x0, out y0);
