@@ -78,11 +78,13 @@ uint32_t GetWindowThreadProcessId(HANDLE h, uint32_t *pid) {
     return (uint32_t)syscall(SYS_gettid);
 }
 
-/* The last input is now: the same millisecond clock as Environment.TickCount under Mono. */
+/* The last input is now, on the clock Environment.TickCount reads under Mono (the coarse monotonic
+ * one): the fine clock runs a few ms ahead of it, and Usage's unsigned subtraction then wraps to
+ * days of idle time. */
 typedef struct { uint32_t cbSize, dwTime; } LASTINPUTINFO;
 BOOL GetLastInputInfo(LASTINPUTINFO *li) {
     struct timespec ts;
-    clock_gettime(CLOCK_MONOTONIC, &ts);
+    clock_gettime(CLOCK_MONOTONIC_COARSE, &ts);
     li->dwTime = (uint32_t)(ts.tv_sec * 1000ULL + ts.tv_nsec / 1000000);
     return 1;
 }
