@@ -50,7 +50,9 @@ namespace CyreVan.AISearch.Tests
             using (Process p = Process.Start(psi)) { report = p.StandardOutput.ReadToEnd(); p.WaitForExit(); code = p.ExitCode; }
             // Every check the self-test names (names built from a role or office begin with their
             // literal part) has a PASS or FAIL line; a FAIL carries its reason.
-            string src = File.ReadAllText(Path.Combine(Path.GetDirectoryName(exe), "..", "..", "..", "SelfTest.cs"));
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "src", "SelfTest.cs"))) root = Path.GetDirectoryName(root);
+            string src = File.ReadAllText(Path.Combine(root, "src", "SelfTest.cs"));
             var names = Regex.Matches(src, "test\\(\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             Assert.True(names.Count > 30);
             string[] lines = report.Split('\n');
