@@ -472,10 +472,10 @@ namespace CyreVan.AISearch
             var loaded = FactsJobs.FromWorkbook(path, out why);
             if (loaded == null)
             {
-                count.Text = "Could not open " + Path.GetFileName(path) + ": " + why + ".";
                 // A failed open puts the picker back to the view shown before, guarded in case the
                 // item list is shorter.
                 if (lastView < view.Items.Count) view.SelectedIndex = lastView;
+                count.Text = "Could not open " + Path.GetFileName(path) + ": " + why + ".";
                 return;
             }
             ShowJob(loaded.Job);

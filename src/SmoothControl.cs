@@ -2,8 +2,8 @@ using System.Drawing;
 using System.Windows.Forms;
 
 namespace CyreVan.AISearch {
-  // The base of the owner-drawn controls (Avatar, FanProgress, Picker, RowList and the small
-  // controls in Controls.cs). "Smooth" means no flicker: the subclasses paint everything in
+  // The base of the owner-drawn controls (Avatar, FanProgress, Picker, RowList, MiniCheck,
+  // Mascot, PillButton and the like). "Smooth" means no flicker: the subclasses paint everything in
   // OnPaint from Width and Height, FanProgress about 30 times a second, so painting is double
   // buffered and a resize repaints. Anti-aliasing is set per paint by Draw.Smooth.
   internal class SmoothControl : Control {
