@@ -14,10 +14,10 @@ namespace CyreVan.AISearch {
     public static bool Ensure() {
       if (Who.Known) return true;
       using (var d = new WhoDialog("Welcome! Who are you?", "Quit")) {
-        // There is no main window yet, so the dialog stands on its own.
+        // There is no main window yet (in either program), so the dialog stands on its own.
         d.StartPosition = FormStartPosition.CenterScreen;
         d.ShowInTaskbar = true;
-        d.Text = "FACTS Codes";
+        d.Text = "Who are you?";
         if (d.ShowDialog() != DialogResult.OK) return false;
         Who.Set(d.name.Box.Text, Who.Teams[d.team.SelectedIndex]);
         return true;
