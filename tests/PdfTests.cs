@@ -31,7 +31,7 @@ namespace CyreVan.AISearch.Tests
 
         // A test PDF: each page is a list of lines, 11 pt from the top left; a line starting with
         // '!' is drawn 48 pt bold at the bottom right, where a drawing carries its sheet number.
-        static string Make(string path, float w, float h, params string[][] pages)
+        internal static string Make(string path, float w, float h, params string[][] pages)
         {
             Pdfium.Init();
             IntPtr doc = PdfEdit.FPDF_CreateNewDocument();
