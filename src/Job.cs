@@ -720,7 +720,7 @@ namespace CyreVan.AISearch
                         // The PDF build uses PDFium, so it holds the same process-wide gate as
                         // document reading.
                         lock (Pdfium.Gate)
-                            draft = SubmittalPdf.BuildSections(j, DocIndex.Pdfs(Path.Combine(Work, "inputs")), draftDir);
+                            draft = SubmittalPdf.BuildSections(j, DocIndex.Pdfs(Path.Combine(Work, "inputs")).Concat(Mcp.Downloads(Work)).ToList(), draftDir);
                         if (draft.Problems.Count == 0)
                         {
                             L("Draft submittal saved in 'Did not pass check' (" + draft.Files.Count + " document(s), " + draft.Pages + " pages).", 3);
