@@ -4,8 +4,8 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace CyreVan.AISearch {
-  // A selectable card: icon, title, description and a check box (or a radio dot for a group).
-  // It also holds controls, such as the model Picker on the AI cards.
+  // A selectable card: icon, title, description and a check box, or a radio dot for a card of a
+  // pick-one group. It also holds controls, such as the model Picker on the AI cards.
   internal class CheckCard : SmoothControl {
     public event EventHandler CheckedChanged;
     // "C" or "G" draws the AI badge; a role key draws that role's tile.
@@ -42,9 +42,10 @@ namespace CyreVan.AISearch {
       }
     }
 
-    // A click on a child (the Picker) does not reach here. A radio card stays checked when
-    // clicked again; the caller unchecks the other one.
-    private void Toggle() { if (Enabled) Checked = group || !on; }
+    // A click on a child (the Picker) does not reach here. A radio card clicked again is
+    // unchecked too, so no AI may be picked (the choose page then asks for one); the caller
+    // unchecks the other card of the pair.
+    private void Toggle() { if (Enabled) Checked = !on; }
     protected override void OnClick(EventArgs e) { Focus(); Toggle(); base.OnClick(e); }
     protected override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode == Keys.Space) Toggle(); base.OnKeyDown(e); }
     protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }

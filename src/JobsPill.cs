@@ -36,7 +36,7 @@ namespace CyreVan.AISearch {
       Visible = t != "";
       // Called on every 250 ms tick, so it only repaints and resizes on a real change. The new
       // width raises SizeChanged, and the title bar re-places the pill by its right edge.
-      if (t == text && running > 0 == this.running) return;
+      if (t == text && (running > 0) == this.running) return;
       text = t; this.running = running > 0;
       Width = Math.Min(MaxW, TextRenderer.MeasureText(t, Font).Width + 42);
       Invalidate();

@@ -12,13 +12,17 @@ namespace CyreVan.AISearch.Tests {
   // MainForm keeps its parts private, so they are reached by name.
   public class AISearchWindowTests : IDisposable {
     static readonly string Data = Path.Combine(Path.GetTempPath(), "aisearch-window-tests");
+    readonly string before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public AISearchWindowTests() {
       // settings.json lives under the local app data folder: a temp one, fresh for each test.
       Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
       File.Delete(Path.Combine(U.AppData, "settings.json"));
     }
-    public void Dispose() { try { Directory.Delete(Data, true); } catch { } }
+    public void Dispose() {
+      Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+      try { Directory.Delete(Data, true); } catch { }
+    }
 
     static T F<T>(object o, string name) {
       return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
@@ -65,6 +69,9 @@ namespace CyreVan.AISearch.Tests {
         CheckCard c = F<CheckCard>(f, "rClaude"), g = F<CheckCard>(f, "rGpt");
         c.Checked = true; g.Checked = true;
         Assert.False(c.Checked);
+        // A click on the checked one leaves no AI picked, which Next answers with "Pick an AI".
+        Click(g);
+        Assert.False(c.Checked || g.Checked);
       }
       var us = UserSettings.Load();
       Assert.Equal("opus", us.claudeModel);
@@ -140,18 +147,12 @@ namespace CyreVan.AISearch.Tests {
     }
 
     [Fact]
-    public void CheckCard_ChangedOnlyOnRealChange_GroupStaysOn() {
+    public void CheckCard_ChangedOnlyOnRealChange() {
       var c = new CheckCard("Estimator", "");
       int n = 0; c.CheckedChanged += (s, e) => n++;
       c.Checked = false; Assert.Equal(0, n);
       c.Checked = true; c.Checked = true; Assert.Equal(1, n);
       Click(c); Assert.False(c.Checked); Assert.Equal(2, n);
-
-      var r = new CheckCard("Claude", "", group: true);
-      Click(r); Click(r);
-      Assert.True(r.Checked);
-      r.Enabled = false; r.Checked = false;
-      Assert.False(r.Checked);   // code may still clear a disabled card
     }
 
     [Fact]
