@@ -49,6 +49,13 @@ namespace CyreVan.AISearch {
       Invalidate();
     }
 
+    // The title bar re-places the pill on SizeChanged. Raised from inside the resize, Mono then
+    // puts back the old left edge, and a wider pill lay over the window buttons; so it is raised
+    // once the resize is done.
+    protected override void OnSizeChanged(EventArgs e) {
+      if (IsHandleCreated) BeginInvoke(new Action(() => base.OnSizeChanged(e))); else base.OnSizeChanged(e);
+    }
+
     protected override void OnClick(EventArgs e) {
       if ((DateTime.Now - ClosedAt).TotalMilliseconds < 250) return;
       base.OnClick(e);
