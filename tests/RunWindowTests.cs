@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -16,6 +18,25 @@ namespace CyreVan.AISearch.Tests {
           bar.Jobs.Set(jobs[0], jobs[1]);
           for (int i = 0; i < 10; i++) Application.DoEvents();
           Assert.Equal(bar.Width - 100, bar.Jobs.Right);
+        }
+      }
+    }
+
+    // Cue's picture reaches the screen: its layered window shows the fan, drawn over the page
+    // colour, not a bare box in the control colour.
+    [Fact]
+    public void Cue_ItsPictureIsDrawnIntoItsWindow() {
+      using (var host = new Form { Bounds = new Rectangle(100, 100, 700, 600), BackColor = Theme.Bg })
+      using (var cue = new Buddy(host)) {
+        host.Show();
+        cue.Appear();
+        for (int i = 0; i < 20; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        using (var shot = new Bitmap(cue.Width, cue.Height)) {
+          using (var g = Graphics.FromImage(shot)) g.CopyFromScreen(cue.Location, Point.Empty, cue.Size);
+          var seen = Enumerable.Range(0, shot.Width * shot.Height).Select(i => shot.GetPixel(i % shot.Width, i / shot.Width).ToArgb()).ToList();
+          Assert.Contains(Theme.Bg.ToArgb(), seen);
+          Assert.True(seen.Count(c => c != Theme.Bg.ToArgb()) > 2000, "the fan is missing");
+          Assert.DoesNotContain(SystemColors.Control.ToArgb(), seen);
         }
       }
     }

@@ -1,6 +1,7 @@
 /* Stand-in for the Windows functions (user32, gdi32, kernel32) that the program imports.
  * Under Mono the executable's .config maps those DLL names to this library. Each function does
- * the plain work the code needs here; drawing layered windows is the host's and is not done. */
+ * the plain work the code needs here. A layered window's picture is drawn into the window over
+ * the page colour: a plain X window has no per-pixel transparency. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <stdint.h>
@@ -12,6 +13,19 @@
 
 typedef int BOOL;
 typedef void *HANDLE;
+
+/* libX11, and this library's own connection to the display Mono's windows are on. */
+static void *x11(const char *name) {
+    static void *lib;
+    if (!lib) lib = dlopen("libX11.so.6", RTLD_NOW);
+    return lib ? dlsym(lib, name) : NULL;
+}
+static void *display(void) {
+    static void *d;
+    void *(*open)(const char *) = x11("XOpenDisplay");
+    if (!d && open) d = open(NULL);
+    return d;
+}
 
 /* libgdiplus, which Mono's System.Drawing runs on: a region made there is what Region.FromHrgn
  * and a bitmap from Bitmap.GetHbitmap are. */
@@ -46,9 +60,10 @@ HANDLE CreateRoundRectRgn(int l, int t, int r, int b, int w, int h) {
     return region;
 }
 
-HANDLE CreateCompatibleDC(HANDLE dc) { (void)dc; return (HANDLE)(intptr_t)1; }
-HANDLE SelectObject(HANDLE dc, HANDLE obj) { (void)dc; (void)obj; return NULL; }
-BOOL DeleteDC(HANDLE dc) { (void)dc; return 1; }
+/* A memory DC holds the one object selected into it; selecting another hands back the old one. */
+HANDLE CreateCompatibleDC(HANDLE dc) { (void)dc; return calloc(1, sizeof(HANDLE)); }
+HANDLE SelectObject(HANDLE dc, HANDLE obj) { HANDLE old = *(HANDLE *)dc; *(HANDLE *)dc = obj; return old; }
+BOOL DeleteDC(HANDLE dc) { free(dc); return 1; }
 
 /* The objects deleted here are the bitmaps from Bitmap.GetHbitmap, which are GDI+ images. */
 BOOL DeleteObject(HANDLE obj) {
@@ -61,9 +76,23 @@ BOOL DeleteObject(HANDLE obj) {
 
 HANDLE GetDC(HANDLE hwnd) { (void)hwnd; return (HANDLE)(intptr_t)1; }
 int ReleaseDC(HANDLE hwnd, HANDLE dc) { (void)hwnd; (void)dc; return 1; }
-BOOL UpdateLayeredWindow(HANDLE hwnd, HANDLE dst, void *pt, void *size, HANDLE src, void *srcPt,
+/* Draws the bitmap selected into src into the window, size w by h, over the page colour (Theme.Bg).
+ * Under Mono's X11 driver a form's Handle is its X client window. */
+BOOL UpdateLayeredWindow(HANDLE hwnd, HANDLE dst, void *pt, int *size, HANDLE src, void *srcPt,
                          uint32_t key, void *blend, uint32_t flags) {
-    (void)hwnd; (void)dst; (void)pt; (void)size; (void)src; (void)srcPt; (void)key; (void)blend; (void)flags;
+    int (*fromDrawable)(unsigned long, void *, void **) = gdip("GdipCreateFromXDrawable_linux");
+    int (*clear)(void *, uint32_t) = gdip("GdipGraphicsClear");
+    int (*drawImage)(void *, void *, int, int, int, int) = gdip("GdipDrawImageRectI");
+    int (*deleteGraphics)(void *) = gdip("GdipDeleteGraphics");
+    int (*flush)(void *) = x11("XFlush");
+    void *d = display(), *g = NULL, *image = src ? *(HANDLE *)src : NULL;
+    (void)dst; (void)pt; (void)srcPt; (void)key; (void)blend; (void)flags;
+    if (!d || !image || !fromDrawable || !clear || !drawImage || !deleteGraphics || !flush
+        || fromDrawable((unsigned long)(uintptr_t)hwnd, d, &g) != 0) return 0;
+    clear(g, 0xFF10131A);
+    drawImage(g, image, 0, 0, size[0], size[1]);
+    deleteGraphics(g);
+    flush(d);
     return 1;
 }
 BOOL FlashWindowEx(void *info) { (void)info; return 1; }
@@ -91,20 +120,13 @@ BOOL GetLastInputInfo(LASTINPUTINFO *li) {
 
 /* 0 and 1 are the screen's width and height, read from the X display. */
 int GetSystemMetrics(int i) {
-    static void *x;
-    static void *display;
-    if (!x) x = dlopen("libX11.so.6", RTLD_NOW);
-    if (x && !display) {
-        void *(*open)(const char *) = dlsym(x, "XOpenDisplay");
-        if (open) display = open(NULL);
-    }
-    if (!display) return 0;
-    int (*defaultScreen)(void *) = dlsym(x, "XDefaultScreen");
-    int (*width)(void *, int) = dlsym(x, "XDisplayWidth");
-    int (*height)(void *, int) = dlsym(x, "XDisplayHeight");
-    if (!defaultScreen || !width || !height) return 0;
-    if (i == 0) return width(display, defaultScreen(display));
-    if (i == 1) return height(display, defaultScreen(display));
+    void *d = display();
+    int (*defaultScreen)(void *) = x11("XDefaultScreen");
+    int (*width)(void *, int) = x11("XDisplayWidth");
+    int (*height)(void *, int) = x11("XDisplayHeight");
+    if (!d || !defaultScreen || !width || !height) return 0;
+    if (i == 0) return width(d, defaultScreen(d));
+    if (i == 1) return height(d, defaultScreen(d));
     return 0;
 }
 
