@@ -508,9 +508,11 @@ namespace CyreVan.AISearch
             // so that case is redone by hand.
             if (view.SelectedIndex == pick)
             {
-                // Setting the same index fires no change event, so the job and list are set here
-                // directly.
+                // Setting the same index fires no change event, so the job, title, cleared search
+                // and list are set here directly, as the change handler sets them.
                 job = pick > 0 ? jobs[pick - 1] : null;
+                Text = (alone ? "FACTS Codes" : "Price it in FACTS") + (job != null ? "  ·  " + job.Job : "");
+                search.Box.Text = "";
                 Fill();
             }
             else view.SelectedIndex = pick;

@@ -30,7 +30,8 @@ namespace CyreVan.AISearch
                     dwFlags = 15, uCount = 0, dwTimeout = 0, // FLASHW_ALL | FLASHW_TIMERNOFG
                 };
                 FlashWindowEx(ref fi);
-                // A new tray icon is made for each call and kept until the timer below removes it.
+                // A new tray icon is made for each call and kept until the timer below removes it or
+                // the window closes.
                 var ni = new NotifyIcon { Icon = f.Icon ?? SystemIcons.Information, Visible = true, Text = "AI Search" };
                 ni.BalloonTipClicked += (s, e) =>
                 {
@@ -50,6 +51,9 @@ namespace CyreVan.AISearch
                 var t = new Timer { Interval = 15000 };
                 t.Tick += (s, e) => { t.Stop(); t.Dispose(); ni.Visible = false; ni.Dispose(); };
                 t.Start();
+                // The icon is the program's: closing the window removes it at once, before Mono's
+                // X11 connection goes, instead of leaving it to the finalizer.
+                f.FormClosed += (s, e) => { t.Dispose(); ni.Visible = false; ni.Dispose(); };
             }
             catch { }
         }

@@ -66,9 +66,9 @@ namespace CyreVan.AISearch.Tests {
 
     // A team workbook as AI Search writes it: the list on an "Enter in FACTS" sheet behind a
     // first sheet, shared strings, a title row above the header, a spacer row without a code.
-    string Book(string name) {
+    string Book(string name, string job = "Harbor School") {
       var rows = new[] {
-        new[] { "Harbor School: Enter in FACTS" },
+        new[] { job + ": Enter in FACTS" },
         new[] { "Group", "Tags", "FACTS code", "Qty", "Why it fits (source)", "Check before pricing", "Entered" },
         new[] { "Fans", "EF-1", "EFUB12", "2", "M-601 schedule", "Curb height", "yes" },
         new[] { "", "", "", "", "", "", "" },
@@ -184,6 +184,22 @@ namespace CyreVan.AISearch.Tests {
       Call(f, "OpenWorkbook", NotABook());
       Assert.Equal(1, view.SelectedIndex);
       Assert.Equal("Could not open notes.xlsx: not a zip file.", count.Text);
+    }
+
+    // A second workbook that lands on the picker index already shown (the newest job replaced by
+    // a newer one) fires no change event, yet the window shows it as a switch would.
+    [Fact]
+    public void Window_AWorkbookOnTheIndexShown_RetitlesAndClearsTheSearch() {
+      var f = Window();
+      Call(f, "OpenWorkbook", Book("harbor.xlsx"));
+      var older = FactsJobs.All().Single();
+      older.When = older.When.AddDays(-1);
+      FactsJobs.SetEntered(older, older.Lines[0], older.Lines[0].Entered);
+      F<InputBox>(f, "search").Box.Text = "damp";
+      Call(f, "OpenWorkbook", Book("pier.xlsx", "Pier Clinic"));
+      Assert.Equal(1, F<Picker>(f, "view").SelectedIndex);
+      Assert.Equal("FACTS Codes  ·  Pier Clinic", f.Text);
+      Assert.Equal("", F<InputBox>(f, "search").Box.Text);
     }
 
     [Fact]

@@ -40,5 +40,23 @@ namespace CyreVan.AISearch.Tests {
         }
       }
     }
+
+    // A finish notice's tray icon and balloon go when the window closes, not from a timer or the
+    // finalizer after Mono's X11 connection is gone.
+    [Fact]
+    public void Notify_TheTrayIconGoesWithTheWindow() {
+      using (var other = new Form())
+      using (var f = new Form()) {
+        f.Show();
+        other.Show();
+        other.Activate();
+        for (int i = 0; i < 10; i++) Application.DoEvents();
+        System.Func<int> balloons = () => Application.OpenForms.Cast<Form>().Count(x => x.GetType().Name == "BalloonWindow");
+        Notify.Done(f, "Done", "Your reports are ready.", true);
+        Assert.Equal(1, balloons());
+        f.Close();
+        Assert.Equal(0, balloons());
+      }
+    }
   }
 }
