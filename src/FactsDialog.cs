@@ -226,17 +226,7 @@ namespace CyreVan.AISearch
                         }
                     }));
                 }
-                else
-                {
-                    lastView = view.SelectedIndex;
-                    // Index 0 is All codes and the last item opens a workbook, so only indexes 1
-                    // through jobs.Count map to a saved job, at jobs[index - 1].
-                    job = view.SelectedIndex > 0 && view.SelectedIndex <= jobs.Count ? jobs[view.SelectedIndex - 1] : null;
-                    Text = (alone ? "FACTS Codes" : "Price it in FACTS") + (job != null ? "  ·  " + job.Job : "");
-                    // Switching views clears the search so a new job's list starts unfiltered.
-                    search.Box.Text = "";
-                    Fill();
-                }
+                else ShowView();
             };
             // Every keystroke restarts the 150 ms timer, so the list is refilled only after typing
             // pauses.
@@ -506,16 +496,21 @@ namespace CyreVan.AISearch
             lastView = pick;
             // Setting the index does not fire when it is already the value,
             // so that case is redone by hand.
-            if (view.SelectedIndex == pick)
-            {
-                // Setting the same index fires no change event, so the job, title, cleared search
-                // and list are set here directly, as the change handler sets them.
-                job = pick > 0 ? jobs[pick - 1] : null;
-                Text = (alone ? "FACTS Codes" : "Price it in FACTS") + (job != null ? "  ·  " + job.Job : "");
-                search.Box.Text = "";
-                Fill();
-            }
+            if (view.SelectedIndex == pick) ShowView();
             else view.SelectedIndex = pick;
+        }
+
+        // Shows the view the picker is on: its job, title and list, the search cleared.
+        private void ShowView()
+        {
+            lastView = view.SelectedIndex;
+            // Index 0 is All codes and the last item opens a workbook, so only indexes 1
+            // through jobs.Count map to a saved job, at jobs[index - 1].
+            job = view.SelectedIndex > 0 && view.SelectedIndex <= jobs.Count ? jobs[view.SelectedIndex - 1] : null;
+            Text = (alone ? "FACTS Codes" : "Price it in FACTS") + (job != null ? "  ·  " + job.Job : "");
+            // Switching views clears the search so a new job's list starts unfiltered.
+            search.Box.Text = "";
+            Fill();
         }
 
         private HashSet<string> Picked()
