@@ -220,7 +220,7 @@ namespace CyreVan.AISearch {
                 }
                 // The first closed row of a table is its header width. Every later row is compared
                 // with it in Run. A table nested in another table replaces cur, so the outer
-                // table's info is dropped.
+                // table's info is dropped. A row still open when its table closes ends with it.
                 if (t == "tr" && cur != null && row != null) {
                     if (cur.Head == null) cur.Head = row;
                     else cur.Rows.Add(row.Value);
@@ -229,6 +229,7 @@ namespace CyreVan.AISearch {
                 if (t == "table" && cur != null) {
                     Tables.Add(cur);
                     cur = null;
+                    row = null;
                 }
             }
         }

@@ -508,8 +508,10 @@ namespace CyreVan.AISearch
             // through jobs.Count map to a saved job, at jobs[index - 1].
             job = view.SelectedIndex > 0 && view.SelectedIndex <= jobs.Count ? jobs[view.SelectedIndex - 1] : null;
             Text = (alone ? "FACTS Codes" : "Price it in FACTS") + (job != null ? "  ·  " + job.Job : "");
-            // Switching views clears the search so a new job's list starts unfiltered.
+            // Switching views clears the search so a new job's list starts unfiltered; Fill runs
+            // now, so the refill that clearing queued is stopped and leaves the count line alone.
             search.Box.Text = "";
+            wait.Stop();
             Fill();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 
 namespace CyreVan.AISearch
@@ -55,8 +56,10 @@ namespace CyreVan.AISearch
                 if (line.Trim().Length == 0) continue;
                 string shifted = Shift(line);
                 double wordsBefore = Letters(line), wordsAfter = Letters(shifted);
-                // A decode struck as control bytes, or text that only decodes to words once shifted.
-                if (HasControl(line) && wordsAfter >= wordsBefore || (wordsBefore < 0.5 && wordsAfter > 0.7))
+                // A decode struck as control bytes, or text that only decodes to words once shifted;
+                // a line of digits and punctuation alone (a page number) is taken as printed.
+                bool numeric = line.All(c => char.IsWhiteSpace(c) || char.IsDigit(c) || char.IsPunctuation(c));
+                if (HasControl(line) && wordsAfter >= wordsBefore || (wordsBefore < 0.5 && wordsAfter > 0.7 && !numeric))
                 {
                     lines[i] = Shift(line) + lines[i].Substring(line.Length); // keep any trailing \r
                     changed = true;

@@ -455,8 +455,7 @@ namespace CyreVan.AISearch
             const string ending = " (continued on attached sheet)";
             var words = text.Split(' ').ToList();
             // Words are dropped from the end until the shortened text plus the ending fits at 7
-            // points. If nothing fits, even with no words, nothing is written and no note is
-            // added.
+            // points. If nothing fits, even with no words, nothing is written and a note says so.
             for (int cut = words.Count - 1; cut >= 0; cut--)
             {
                 var laid = Lay(string.Join(" ", words.Take(cut)) + ending, regions, 7f);
@@ -467,6 +466,7 @@ namespace CyreVan.AISearch
                     return;
                 }
             }
+            notes.Add("'" + label + "' has no room beside it on the form, so nothing was written there: give its position instead ('@page:x,y | answer').");
         }
 
         /// <summary>Greedily pour words into the lines, one per region; null means the

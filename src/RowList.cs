@@ -88,8 +88,10 @@ namespace CyreVan.AISearch {
       if (i >= 0 && Removable && XBox(i).Contains(e.Location)) {
         Row r = Rows[i];
         Rows.RemoveAt(i);
-        // After a removal the scroll is clamped so no empty space shows below the last row.
+        // After a removal the scroll is clamped so no empty space shows below the last row, and
+        // the selection, as in SetRows, stays on a row that is still there.
         top = Math.Min(top, MaxTop);
+        if (Selectable && selected >= Rows.Count) selected = Rows.Count - 1;
         hover = -1;
         Invalidate();
         // Handlers see the row already taken out of Rows. Removed runs before Changed.

@@ -281,9 +281,13 @@ namespace CyreVan.AISearch
                 // goes to visual (vx, vy + hpt).
                 float bxL, byB;
                 // Image space has its origin at the bottom-left, so the visual bottom-left corner
-                // (vy + hpt) becomes the anchor.
+                // (vy + hpt) becomes the anchor. Its x and y axes go to the visual bottom-right and
+                // top-left corners, so the logo turns with the page as the text does.
                 Map(vx, vy + hpt, out bxL, out byB);
-                PdfEdit.FPDFImageObj_SetMatrix(img, wpt, 0, 0, hpt, bxL, byB);
+                float rxX, rxY, upX, upY;
+                Map(vx + wpt, vy + hpt, out rxX, out rxY);
+                Map(vx, vy, out upX, out upY);
+                PdfEdit.FPDFImageObj_SetMatrix(img, rxX - bxL, rxY - byB, upX - bxL, upY - byB, bxL, byB);
                 PdfEdit.FPDFPage_InsertObject(Page, img);
                 PdfEdit.FPDFBitmap_Destroy(bmp);
             }

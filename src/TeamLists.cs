@@ -157,6 +157,9 @@ namespace CyreVan.AISearch
         {
             string path = FilePath(work, role);
             var all = Load(path);
+            // Load answers empty for a file it could not read; reading it again here lets that
+            // error stop the save, instead of writing this one list over all the others.
+            if (all.Count == 0 && File.Exists(path)) File.ReadAllText(path, Encoding.UTF8);
             all[kind] = rows;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             U.WriteUtf8(path, U.Json.Serialize(all.ToDictionary(kv => kv.Key, kv => (object)kv.Value.Select(r => (object)r).ToArray())));

@@ -42,9 +42,9 @@ namespace CyreVan.AISearch
         {
             var m = SecNo.Match(s ?? "");
             if (!m.Success) return "";
-            // The suffix is read from the matched text, because the regex does not capture it;
-            // "095123.01" gives "09 51 23.01".
-            var suffix = Regex.Match(m.Value, @"\.(\d{2})$");
+            // The suffix is read from the matched text after the third group, because the regex
+            // does not capture it; "095123.01" gives "09 51 23.01", "09.51.23" no suffix.
+            var suffix = Regex.Match(m.Value.Substring(m.Groups[3].Index + m.Groups[3].Length - m.Index), @"^\.(\d{2})$");
             return m.Groups[1].Value + " " + m.Groups[2].Value + " "
                 + m.Groups[3].Value + (suffix.Success ? "." + suffix.Groups[1].Value : "");
         }

@@ -170,6 +170,22 @@ namespace CyreVan.AISearch.Tests {
       Assert.Equal(1, s.Selected);
     }
 
+    // A row removed from the end of a list that can also be selected leaves the selection on a
+    // row that is still there, so Enter opens that row.
+    [Fact]
+    public void RowList_RemovingTheSelectedLastRow_EnterStillOpensARow() {
+      var l = new RowList { Removable = true, Selectable = true, Size = new Size(400, 200) };
+      l.SetRows(new[] { "a", "b", "c" }.Select(k => new RowList.Row { Title = k, Key = k }));
+      l.SelectedIndex = 2;
+      RowList.Row opened = null;
+      l.Activated += r => opened = r;
+      var x = new MouseEventArgs(MouseButtons.Left, 1, 400 - 27, 2 * 44 + 22, 0);
+      Call(l, "OnMouseClick", x);
+      Assert.Equal(2, l.Rows.Count);
+      Call(l, "OnKeyDown", new KeyEventArgs(Keys.Return));
+      Assert.Equal("b", opened.Key);
+    }
+
     [Fact]
     public void JobsPill_HiddenWithNoJobs_WidthCapped() {
       var p = new JobsPill();

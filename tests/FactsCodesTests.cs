@@ -179,10 +179,13 @@ namespace CyreVan.AISearch.Tests {
       // As from the picker's "Open a team workbook...": the picker rests on that item while the
       // file opens (set quietly here: choosing it would open the file dialog), and going back to
       // the view before must not wipe the reason off the line.
+      // With a search typed, clearing it on the way back must not refill the line later either.
       var view = F<Picker>(f, "view");
+      F<InputBox>(f, "search").Box.Text = "damp";
       typeof(Picker).GetField("selected", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(view, view.Items.Count - 1);
       Call(f, "OpenWorkbook", NotABook());
       Assert.Equal(1, view.SelectedIndex);
+      for (var until = DateTime.Now.AddMilliseconds(400); DateTime.Now < until; System.Threading.Thread.Sleep(20)) Application.DoEvents();
       Assert.Equal("Could not open notes.xlsx: not a zip file.", count.Text);
     }
 

@@ -191,6 +191,17 @@ namespace CyreVan.AISearch.Tests
             Assert.Null(Mcp.TestTables(dir));
         }
 
+        // A nested table whose last row is left open ends with the table; a rowspan after it in
+        // the outer row is a cell outside any counted row, not a crash of the whole check.
+        [Fact]
+        public void Report_check_names_a_row_left_open_in_a_nested_table()
+        {
+            bool pass;
+            string said = Checker.Run("<table><tr><td><table><tr><td>x</td></table></td><td rowspan=\"2\">y</td></tr></table>", "est", null, "a.html", out pass);
+            Assert.Contains("unclosed <tr> before </table>", said);
+            Assert.False(pass);
+        }
+
         [Fact]
         public void Save_facts_writes_the_fact_sheet_and_refuses_an_oversized_one()
         {

@@ -28,6 +28,7 @@ namespace CyreVan.AISearch.Tests
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
         [DllImport("pdfium.dll")] static extern int FPDFText_GetCharOrigin(IntPtr tp, int index, out double x, out double y);
+        [DllImport("pdfium.dll")] static extern void FPDFPage_SetRotation(IntPtr page, int rotate);
 
         // A test PDF: each page is a list of lines, 11 pt from the top left; a line starting with
         // '!' is drawn 48 pt bold at the bottom right, where a drawing carries its sheet number.
@@ -160,6 +161,8 @@ namespace CyreVan.AISearch.Tests
             Assert.Contains("p3| OWNER'S MANUAL, PAGE 3", t1);
             Assert.Contains("=== page 1 (sheet M-601) ===", File.ReadAllText(Path.Combine(text, "PDF2.txt")));
             Assert.False(File.Exists(Path.Combine(text, "PDF5.txt")));
+            // A page number in the page's normal font stays as printed beside a shifted line.
+            Assert.Equal("FAN 23\n12/3\n", FontShift.Fix(")$1 \u0015\u0016\n12/3\n"));
         }
 
         static string SubmittalJson = @"{
@@ -208,6 +211,7 @@ namespace CyreVan.AISearch.Tests
         {
             Assert.Equal("23 34 23", SubmittalData.SectionKey("23-34-23.01 HVAC Power Ventilators"));
             Assert.Equal("23 34 23.01", SubmittalData.SectionNumber("233423.01"));
+            Assert.Equal("23 34 23", SubmittalData.SectionNumber("23.34.23 HVAC Power Ventilators"));
             Assert.Equal("Acoustical Ceilings", SubmittalData.SectionTitle("09 51 23 - Acoustical Ceilings"));
             Assert.Equal("", SubmittalData.SectionKey("Part 1234567"));
 
@@ -271,6 +275,40 @@ namespace CyreVan.AISearch.Tests
             var refused = SubmittalPdf.BuildSubstitutions(new List<Dictionary<string, string>> { bad }, "Jacksonville", "2026-03-02", Path.Combine(dir, "bad.pdf"), pdfs);
             Assert.Contains("'Contractor's signature' is not printed on the form pages", Assert.Single(refused.Problems));
             Assert.False(File.Exists(Path.Combine(dir, "bad.pdf")));
+
+            // A label printed against the right margin leaves no room beside it: the caller is told.
+            IntPtr doc = PdfEdit.FPDF_CreateNewDocument();
+            IntPtr pg = PdfEdit.FPDFPage_New(doc, 0, 612, 792);
+            var c = new SubCanvas(doc, pg);
+            c.Text(60, 80, "SUBSTITUTION REQUEST FORM FOR THE RIVERSIDE CLINIC PROJECT", true, 11, 0);
+            c.Text(612 - 80, 120, "Approved by", false, 11, 0);
+            PdfEdit.FPDFPage_GenerateContent(pg);
+            PdfEdit.FPDF_ClosePage(pg);
+            var notes = new List<string>();
+            Assert.Empty(ProjectForm.Fill(doc, new List<int> { 0 }, "Approved by | Pat Rep", new Dictionary<string, string>(), notes));
+            Assert.Contains("'Approved by'", Assert.Single(notes));
+            PdfEdit.FPDF_CloseDocument(doc);
+        }
+
+        [Fact]
+        public void SubCanvas_places_the_logo_upright_in_its_area_on_a_turned_page()
+        {
+            Pdfium.Init();
+            IntPtr doc = PdfEdit.FPDF_CreateNewDocument();
+            foreach (int turn in new[] { 0, 1, 2, 3 })
+            {
+                IntPtr pg = PdfEdit.FPDFPage_New(doc, turn, 612, 792);
+                FPDFPage_SetRotation(pg, turn);
+                var c = new SubCanvas(doc, pg);
+                c.Logo(54, 48, 184);
+                IntPtr img = PdfEdit.FPDFPage_GetObject(pg, PdfEdit.FPDFPage_CountObjects(pg) - 1);
+                float l, b, r, t;
+                PdfEdit.FPDFPageObj_GetBounds(img, out l, out b, out r, out t);
+                var at = c.ToVisual(new[] { l, b, r, t });
+                Assert.Equal(new[] { 54f, 48f, 238f, 72.92f }, at.Select(v => (float)Math.Round(v, 2)));
+                PdfEdit.FPDF_ClosePage(pg);
+            }
+            PdfEdit.FPDF_CloseDocument(doc);
         }
 
         static TeamLists.Kind K(string key) { return TeamLists.Kinds.First(k => k.Key == key); }
@@ -310,6 +348,12 @@ namespace CyreVan.AISearch.Tests
                 back.Lines.Select(l => l.Code + "|" + l.Qty + "|" + l.Group + "|" + l.Tags + "|" + l.Check + "|" + l.Entered));
             var parts = MiniZip.Read(File.ReadAllBytes(book));
             Assert.Equal(5, parts.Keys.Count(n => n.StartsWith("xl/worksheets/")));
+
+            // A lists file that cannot be read just now is not written over with one list.
+            string saved = Path.Combine(work, "est", "lists.json");
+            using (new FileStream(saved, FileMode.Open, FileAccess.Read, FileShare.Write))
+                Assert.ThrowsAny<IOException>(() => TeamLists.Save(work, "est", "rfi", new List<string[]>()));
+            Assert.Equal(5, TeamLists.Load(saved).Count);
         }
 
         [Fact]
