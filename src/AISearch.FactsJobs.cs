@@ -15,8 +15,9 @@ namespace CyreVan.AISearch
     {
         static string Folder { get { return Path.Combine(U.AppData, "facts"); } }
 
-        // the list as it now is - ticked boxes and the user's edits kept
-        public static void Save(string job, string outDir, List<string[]> rows)
+        // the list as it now is - ticked boxes and the user's edits kept; false when it could
+        // not be written
+        public static bool Save(string job, string outDir, List<string[]> rows)
         {
             try
             {
@@ -40,8 +41,9 @@ namespace CyreVan.AISearch
                     { "entered", ticked.Contains(r[2] + "|" + r[0]) }
                 }).ToArray();
                 U.WriteUtf8(f, U.Json.Serialize(d));
+                return true;
             }
-            catch (Exception ex) { U.Note("FACTS lines", ex); }
+            catch (Exception ex) { U.Note("FACTS lines", ex); return false; }
         }
 
         public static Saved Load(string path)
@@ -191,11 +193,11 @@ namespace CyreVan.AISearch
                 // taken from the file name without its "- Questions and Selections" ending.
                 var job = at > 0 ? title.Substring(0, at)
                     : Regex.Replace(Path.GetFileNameWithoutExtension(path), "\\s*-\\s*Questions and Selections$", "", RegexOptions.IgnoreCase);
-                Save(job, Path.GetDirectoryName(path), lines);
+                bool written = Save(job, Path.GetDirectoryName(path), lines);
                 // The list is read back through All so the result carries its file path; a job not
-                // among the newest 25 is not found here.
+                // among the newest 25 is not found here, and an older saved list is not this one.
                 var saved = All().FirstOrDefault(x => x.Job == job);
-                if (saved == null) { why = "the list could not be saved on this computer"; return null; }
+                if (!written || saved == null) { why = "the list could not be saved on this computer"; return null; }
                 // Ticks are applied by position, which holds because Save writes the lines in the
                 // same order they were read.
                 for (int n = 0; n < saved.Lines.Count && n < ticked.Count; n++)

@@ -191,6 +191,7 @@ internal static class DarkMode
 internal class AskDialog : Form
 {
     [DllImport("gdi32.dll")] private static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+    [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr obj);
     public static bool Ask(IWin32Window owner, string title, string text, string yes, string no)
     {
         using (AskDialog d = new AskDialog(title, text, yes, no)) return d.ShowDialog(owner) == DialogResult.Yes;
@@ -216,7 +217,10 @@ internal class AskDialog : Form
         HandleCreated += (s, e) => DarkMode.Window(this);
         // The rounded region is built from the fixed size set above, so the dialog must not be
         // resized later. The extra pixel makes the right and bottom edges fall inside the region.
-        Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 40, 40));
+        // Region keeps its own copy, so the handle is deleted here.
+        IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 40, 40);
+        Region = Region.FromHrgn(rgn);
+        DeleteObject(rgn);
     }
 }
 
@@ -224,6 +228,7 @@ internal class AskDialog : Form
 internal class ListDialog : Form
 {
     [DllImport("gdi32.dll")] private static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+    [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr obj);
     public static int Pick(IWin32Window owner, string title, string text, IList<string> items, string yes)
     {
         using (ListDialog d = new ListDialog(title, text, items, yes))
@@ -261,7 +266,10 @@ internal class ListDialog : Form
         KeyPreview = true;
         KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.No; Close(); } };
         HandleCreated += (s, e) => DarkMode.Window(this);
-        Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 40, 40));
+        // Region keeps its own copy, so the handle is deleted here.
+        IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 40, 40);
+        Region = Region.FromHrgn(rgn);
+        DeleteObject(rgn);
     }
 }
 }

@@ -22,7 +22,7 @@ namespace CyreVan.AISearch
             Draw.Smooth(g);
             // The 2-pixel inset and the 4.5-pixel shrink keep the anti-aliased edge inside the
             // control's bounds.
-            Draw.AiBadge(g, new RectangleF(2f, 2f, Width - 4.5f, Height - 4.5f), letter.ToString(), true);
+            Draw.AiBadge(g, new RectangleF(2f, 2f, Width - 4.5f, Height - 4.5f), letter.ToString(), true, tint);
         }
     }
 }

@@ -298,7 +298,7 @@ namespace CyreVan.AISearch
             Shown += delegate { search.Box.Focus(); };
             FormClosed += delegate
             {
-                wait.Dispose(); calm.Dispose(); unsay.Dispose(); tips.Dispose();
+                wait.Dispose(); calm.Dispose(); unsay.Dispose(); tips.Dispose(); logWait.Dispose();
                 // Only clears the shared instance if it is this window, so Open makes a new one
                 // next time.
                 if (open == this) open = null;

@@ -552,7 +552,7 @@ namespace CyreVan.AISearch {
         double grow = Done ? 1 + 0.35 * Math.Exp(-6 * pop) * Math.Cos(pop * 14) * (1 - pop)
                            - 0.4 * (1 - Math.Min(1, pop * 3)) : 1;
         using (GraphicsPath p = new GraphicsPath()) {
-          try { p.AddString(result, new FontFamily("Segoe UI"), 1, 30f,
+          try { using (var ff = new FontFamily("Segoe UI")) p.AddString(result, ff, 1, 30f,
             PointF.Empty, StringFormat.GenericTypographic); }
           catch { p.AddString(result, FontFamily.GenericSansSerif, 1, 30f,
             PointF.Empty, StringFormat.GenericTypographic); }

@@ -105,6 +105,8 @@ namespace CyreVan.AISearch {
 
     [DllImport("gdi32.dll")]
     private static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr obj);
 
     public JobsPopup(JobsPill anchor, Func<List<Entry>> entries, Action<int> pick) {
       this.anchor = anchor; this.entries = entries; this.pick = pick;
@@ -140,7 +142,10 @@ namespace CyreVan.AISearch {
       if (at.Y + Height > work.Bottom) at = anchor.PointToScreen(new Point(anchor.Width - Width, -Height - 6));
       at.X = Math.Max(work.Left, Math.Min(at.X, work.Right - Width));
       Location = at;
-      Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 28, 28));
+      // Region keeps its own copy, so the handle is deleted here.
+      IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 28, 28);
+      Region = Region.FromHrgn(rgn);
+      DeleteObject(rgn);
     }
 
     private int At(Point p) {

@@ -492,10 +492,10 @@ namespace CyreVan.AISearch {
             try {
                 Process p = Cli.RunReinstall(pr, again);
                 // A null process means no package manager is available, so the provider's install
-                // page opens in the browser instead.
+                // page is offered in the browser instead.
                 if (p == null) {
-                    AskDialog.Ask(this, "Install from the official page", "This computer doesn't have the Windows Package Manager, so the official " + name + " install page opens in your browser. If your PC doesn't let you install programs, ask IT to install " + name + ".", "Open the page", "Close");
-                    try { Process.Start(new ProcessStartInfo(pr.InstallHelp) { UseShellExecute = true }); } catch { }
+                    if (AskDialog.Ask(this, "Install from the official page", "This computer doesn't have the Windows Package Manager, so the official " + name + " install page opens in your browser. If your PC doesn't let you install programs, ask IT to install " + name + ".", "Open the page", "Close"))
+                        try { Process.Start(new ProcessStartInfo(pr.InstallHelp) { UseShellExecute = true }); } catch { }
                     return;
                 }
                 Watch(p);

@@ -168,8 +168,8 @@ namespace CyreVan.AISearch {
             // --- re-emit the Root dictionary with the two added keys ---
             var rootBody = rootObj.Substring(rootObj.IndexOf("<<", StringComparison.Ordinal));
             // Any existing /Outlines or /PageMode is removed before re-adding, so the dictionary
-            // never holds a key twice.
-            rootBody = Regex.Replace(rootBody, @"/(Outlines|PageMode)\s+(\d+\s+0\s+R|/\w+)", "").Trim();
+            // never holds a key twice; with nothing to add, the document's own are kept.
+            if (good.Count > 0) rootBody = Regex.Replace(rootBody, @"/(Outlines|PageMode)\s+(\d+\s+0\s+R|/\w+)", "").Trim();
             int rdEnd = rootBody.LastIndexOf(">>", StringComparison.Ordinal);
             rootBody = rootBody.Substring(0, rdEnd) +
                 (good.Count > 0 ? " /Outlines " + n0Pages + " 0 R /PageMode /UseOutlines" : "") + " >>";

@@ -134,7 +134,10 @@ namespace CyreVan.AISearch {
       Location = screen;
       // CreateRoundRectRgn leaves out the right and bottom edges, hence the +1. An ellipse of 28
       // matches the radius 14 of the painted border.
-      Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 28, 28));
+      // Region keeps its own copy, so the handle is deleted here.
+      IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 28, 28);
+      Region = Region.FromHrgn(rgn);
+      DeleteObject(rgn);
       // Losing activation closes the popup. A click back on the trigger therefore first closes it,
       // and the closedAt guard stops it reopening.
       Deactivate += (s, e) => Close();
@@ -142,6 +145,8 @@ namespace CyreVan.AISearch {
     }
     [DllImport("gdi32.dll")]
     private static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr obj);
 
     private int At(Point pt) {
       // Integer division truncates toward zero, so y = 3 gives (3 - 6) / 40 = 0. The explicit pt.Y

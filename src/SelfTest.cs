@@ -315,7 +315,10 @@ namespace CyreVan.AISearch {
                 FactsJobs.Save(job, "", rows);
                 FactsJobs.Saved sv = FactsJobs.All().FirstOrDefault(delegate(FactsJobs.Saved x) { return x.Job == job; });
                 if (sv == null || sv.Lines.Count != 2 || sv.Lines[0].Code != "BSQ" || sv.Lines[0].Qty != "4" || sv.Lines[1].Code != "VFD")
+                {
+                    if (sv != null) try { File.Delete(sv.Path); } catch { }
                     return "the job's FACTS lines were not saved in order";
+                }
                 // Ticking one must survive a save.
                 FactsJobs.SetEntered(sv, sv.Lines[0], true);
                 // A second save of the same job must update the file already saved for it and keep

@@ -199,9 +199,9 @@ namespace CyreVan.AISearch
             all["factory"] = all["factory"].OrderBy(r => r[0], StringComparer.OrdinalIgnoreCase).ToList();
             all["selection"] = all["selection"].OrderBy(r => r[0], StringComparer.OrdinalIgnoreCase).ToList();
             // Dates sort as text, which works because Parse only lets YYYY-MM-DD through; an empty
-            // time sorts before any time on the same day. Times like "9:00" are allowed, though,
-            // and sort after "10:00".
-            all["date"] = all["date"].OrderBy(r => r[1], StringComparer.Ordinal).ThenBy(r => r[2], StringComparer.Ordinal).ToList();
+            // time sorts before any time on the same day. Times like "9:00" are allowed, so they
+            // sort padded to "09:00".
+            all["date"] = all["date"].OrderBy(r => r[1], StringComparer.Ordinal).ThenBy(r => r[2].PadLeft(5, '0'), StringComparer.Ordinal).ToList();
             return all;
         }
 

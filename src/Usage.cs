@@ -40,6 +40,7 @@ namespace CyreVan.AISearch {
         static bool noted;
         static bool dirty;
         static System.Threading.Timer beat;
+        static DateTime lastBeat;
 
         static readonly int myPid = Process.GetCurrentProcess().Id;
 
@@ -59,6 +60,7 @@ namespace CyreVan.AISearch {
                 started = true;
                 app = appName;
                 NewVisit();
+                lastBeat = DateTime.UtcNow;
             }
             Track("open", "v" + U.Version, "");
             ThreadPool.QueueUserWorkItem(delegate { Resend(); });
@@ -72,13 +74,15 @@ namespace CyreVan.AISearch {
             try { if (beat != null) beat.Dispose(); } catch { }
             Track("close", "", "");
             // At most six batches of 50 are posted on close with a short timeout; on the first
-            // failure the failed body and everything still queued are written to disk.
+            // failure the failed body and everything still queued are written to disk, and so is
+            // what the six batches leave.
             for (int tries = 0; tries < 6; tries++) {
                 List<Dictionary<string, object>> batch;
                 var body = Take(out batch);
                 if (body == null) return;
                 if (!Post(body, 4000)) { Keep(body); lock (gate) { if (queue.Count > 0) Keep(Body(queue.ToList())); queue.Clear(); } return; }
             }
+            lock (gate) { if (queue.Count > 0) Keep(Body(queue.ToList())); queue.Clear(); }
         }
 
         public static void Track(string what, string detail, string more) { Track(what, detail, more, 1); }
@@ -179,8 +183,10 @@ namespace CyreVan.AISearch {
                 lock (gate) {
                     if (front) {
                         // back again after more than 30 minutes: a machine
-                        // that slept, not one that was merely in use.
-                        if (awaySince != DateTime.MinValue && (DateTime.UtcNow - awaySince).TotalMinutes > NewVisitMin) {
+                        // that slept, not one that was merely in use. One that slept with
+                        // this window in front shows as that long a gap between ticks.
+                        if ((awaySince != DateTime.MinValue && (DateTime.UtcNow - awaySince).TotalMinutes > NewVisitMin)
+                            || (DateTime.UtcNow - lastBeat).TotalMinutes > NewVisitMin) {
                             NewVisit();
                             queue.Add(Ev("open", "v" + U.Version, "back after a break"));
                         }
@@ -190,6 +196,7 @@ namespace CyreVan.AISearch {
                     } else if (awaySince == DateTime.MinValue) {
                         awaySince = DateTime.UtcNow;
                     }
+                    lastBeat = DateTime.UtcNow;
                     sinceFlush += TickSec;
                     // Sends every 60 seconds, on every tick until the first success, or as soon as
                     // 10 events wait.

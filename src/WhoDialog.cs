@@ -8,6 +8,7 @@ namespace CyreVan.AISearch {
   // (Ensure) and changed from the "not you?" line (Change). The rules are Who's; this only asks.
   internal class WhoDialog : Form {
     [DllImport("gdi32.dll")] private static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+    [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr obj);
 
     // Before any window: true at once when the name and team are known, otherwise asks. False
     // (Quit, Esc or close) ends the program before usage tracking starts.
@@ -70,7 +71,10 @@ namespace CyreVan.AISearch {
       KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); } };
       HandleCreated += (s, e) => DarkMode.Window(this);
       Shown += (s, e) => { name.Box.Focus(); name.Box.SelectAll(); };
-      Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 40, 40));
+      // Region keeps its own copy, so the handle is deleted here.
+      IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 40, 40);
+      Region = Region.FromHrgn(rgn);
+      DeleteObject(rgn);
     }
 
     // OK only with a name Who accepts and a team; otherwise the dialog stays and says why.

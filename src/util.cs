@@ -12,20 +12,22 @@ namespace CyreVan.AISearch
     {
         /// <summary>
         /// Built on first use from the reflected CRC-32 polynomial 0xEDB88320; the null check is
-        /// not locked, so two threads may both build it, and each gets a complete table.
+        /// not locked, so two threads may both build it, and the table is only shared once it
+        /// is complete.
         /// </summary>
         static uint[] table;
         static uint Crc(byte[] b)
         {
             if (table == null)
             {
-                table = new uint[256];
+                var t = new uint[256];
                 for (uint n = 0; n < 256; n++)
                 {
                     uint c = n;
                     for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
-                    table[n] = c;
+                    t[n] = c;
                 }
+                table = t;
             }
             // The register starts at all ones and is inverted at the end, so an empty array gives
             // 0.
@@ -136,11 +138,12 @@ namespace CyreVan.AISearch
                 int n = 0, bytes = 0;
                 while (i + n < line.Length)
                 {
-                    // Each UTF-16 unit is measured alone, so half of a surrogate pair counts as
-                    // one replacement byte and the pair can be split at a fold.
-                    int b = Encoding.UTF8.GetByteCount(line.Substring(i + n, 1));
+                    // A surrogate pair is measured and kept as one character, so a fold never
+                    // splits it.
+                    int u = char.IsHighSurrogate(line[i + n]) && i + n + 1 < line.Length ? 2 : 1;
+                    int b = Encoding.UTF8.GetByteCount(line.Substring(i + n, u));
                     if (bytes + b > limit) break;
-                    bytes += b; n++;
+                    bytes += b; n += u;
                 }
                 if (sb.Length > 0) sb.Append("\r\n ");
                 sb.Append(line.Substring(i, n));
@@ -280,7 +283,8 @@ namespace CyreVan.AISearch
             try
             {
                 using (Pdfium.Doc d = new Pdfium.Doc(tmp))
-                    if (d.Pages < 1) { why = "the PDF has no pages"; return false; }
+                    if (d.Pages < 1) why = "the PDF has no pages";
+                if (why != null) { try { File.Delete(tmp); } catch { } return false; }
             }
             catch (Exception e)
             {

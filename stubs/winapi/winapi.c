@@ -38,6 +38,9 @@ static void *gdip(const char *name) {
 
 /* gdi32 */
 
+/* The regions handed out and not yet deleted, so DeleteObject can tell them from bitmaps. */
+static HANDLE regions[32];
+
 /* A rounded rectangle from (l,t) to (r,b) with corner ellipses w by h, as a GDI+ region. */
 HANDLE CreateRoundRectRgn(int l, int t, int r, int b, int w, int h) {
     int (*createPath)(int, void **) = gdip("GdipCreatePath");
@@ -57,6 +60,7 @@ HANDLE CreateRoundRectRgn(int l, int t, int r, int b, int w, int h) {
     closeFigure(path);
     regionPath(path, &region);
     if (deletePath) deletePath(path);
+    for (int i = 0; i < 32 && region; i++) if (!regions[i]) { regions[i] = region; break; }
     return region;
 }
 
@@ -65,9 +69,13 @@ HANDLE CreateCompatibleDC(HANDLE dc) { (void)dc; return calloc(1, sizeof(HANDLE)
 HANDLE SelectObject(HANDLE dc, HANDLE obj) { HANDLE old = *(HANDLE *)dc; *(HANDLE *)dc = obj; return old; }
 BOOL DeleteDC(HANDLE dc) { free(dc); return 1; }
 
-/* The objects deleted here are the bitmaps from Bitmap.GetHbitmap, which are GDI+ images. */
+/* The objects deleted here are the regions made above (Region.FromHrgn keeps its own copy) and
+ * the bitmaps from Bitmap.GetHbitmap, which are GDI+ images. */
 BOOL DeleteObject(HANDLE obj) {
     int (*dispose)(void *) = gdip("GdipDisposeImage");
+    int (*deleteRegion)(void *) = gdip("GdipDeleteRegion");
+    for (int i = 0; i < 32 && obj; i++)
+        if (regions[i] == obj) { regions[i] = NULL; if (deleteRegion) deleteRegion(obj); return 1; }
     if (obj && dispose) dispose(obj);
     return 1;
 }
