@@ -80,7 +80,7 @@ namespace CyreVan.AISearch {
                 List<Dictionary<string, object>> batch;
                 var body = Take(out batch);
                 if (body == null) return;
-                if (!Post(body, 4000)) { Keep(body); lock (gate) { if (queue.Count > 0) Keep(Body(queue.ToList())); queue.Clear(); } return; }
+                if (!Post(body, 4000)) { Keep(body); break; }
             }
             lock (gate) { if (queue.Count > 0) Keep(Body(queue.ToList())); queue.Clear(); }
         }
