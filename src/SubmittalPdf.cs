@@ -533,12 +533,12 @@ namespace CyreVan.AISearch
                 var placed = new Dictionary<int, Placed>();
                 try
                 {
-                    Draw(fout, 612, 792, c => Cover(c, d));
+                    Draw(fout, PW, PH, c => Cover(c, d));
                     List<string[]> trRows = itemRows(k => itemStart[k] + "-" + (itemStart[k] + itemPages[k].Count));
                     for (int i = 0; i < trPages; i++)
                     {
                         int pg = i;
-                        Draw(fout, 612, 792, c => Transmittal(c, d, trCols, trRows, trSplit[pg], pg, total, entries));
+                        Draw(fout, PW, PH, c => Transmittal(c, d, trCols, trRows, trSplit[pg], pg, total, entries));
                     }
 
                     // The contents, with its links; the same list becomes the bookmarks.
@@ -557,9 +557,9 @@ namespace CyreVan.AISearch
                             lnk++;
                         }
                         int beg = PdfEdit.FPDF_GetPageCount(fout);
-                        Draw(fout, 612, 792, c =>
+                        Draw(fout, PW, PH, c =>
                         {
-                            Header(c, d, "Contents", 54);
+                            Header(c, d, "Contents", M);
                             c.Text(54, 108, k == 0 ? "Contents" : "Contents (continued)", true, k == 0 ? 22 : 16, INK);
                             float ry = k == 0 ? 184 : 168;
                             if (k == 0)
@@ -596,7 +596,7 @@ namespace CyreVan.AISearch
                                     if (pre.Success) { c.Text(54, ry + 1, pre.Groups[1].Value, true, 15, AMBER); text = pre.Groups[2].Value; }
                                 }
                                 text = SubFont.Fit(text, true, item ? 10.5f : 11, 558 - tx - 150);
-                                float bx = c.Text(tx, ry, text, true, item ? 10.5f : 11, INK);
+                                float titleW = c.Text(tx, ry, text, true, item ? 10.5f : 11, INK);
                                 float numW = SubFont.Width(pn, true, 11);
                                 float badgeW = 0;
                                 if (e.Badge != null)
@@ -608,7 +608,7 @@ namespace CyreVan.AISearch
                                     c.Text(badgeX + 6, ry - 0.5f, e.Badge, true, 7.5f, st.Length > 0 ? StatusInk(st) : MUTED);
                                     badgeW += 6;
                                 }
-                                float dotStart = tx + bx + 6;
+                                float dotStart = tx + titleW + 6;
                                 float dotEnd = 558 - (e.Badge != null ? 34 + badgeW : numW + 6);
                                 var dots = new StringBuilder();
                                 while (SubFont.Width(dots.ToString() + ". ", false, 9) < dotEnd - dotStart) dots.Append(". ");
@@ -626,9 +626,9 @@ namespace CyreVan.AISearch
                     {
                         int pg = dv;
                         int beg = PdfEdit.FPDF_GetPageCount(fout);
-                        Draw(fout, 612, 792, c =>
+                        Draw(fout, PW, PH, c =>
                         {
-                            Header(c, d, "Deviation statement", 54);
+                            Header(c, d, "Deviation statement", M);
                             float y;
                             if (pg == 0)
                             {
@@ -698,7 +698,7 @@ namespace CyreVan.AISearch
                     for (int cm = 0; cm < cmPages.Count; cm++)
                     {
                         int pg = cm;
-                        Draw(fout, 792, 612, c =>
+                        Draw(fout, PH, PW, c =>
                         {
                             Header(c, d, "Specification compliance review", 40);
                             float y = 96;
@@ -709,16 +709,16 @@ namespace CyreVan.AISearch
                                 int cDv = cmRows.Count(r => SubmittalData.Status(r[4]) == "Deviation");
                                 int cOp = cmRows.Count(r => SubmittalData.Status(r[4]) == "Clarify");
                                 // Chips for all three states.
-                                float refX = 40;
+                                float chipX = 40;
                                 y += 26;
                                 foreach (string[] ch in new[] { new[] { cOk + " complies", "Complies" }, new[] { cDv + " deviation" + (cDv == 1 ? "" : "s"), "Deviation" }, new[] { cOp + " to clarify", "Clarify" } })
                                 {
                                     float w = SubFont.Width(ch[0], true, 8) + 14;
-                                    c.Rect(refX, y, w, 14, StatusFill(ch[1]));
-                                    c.Text(refX + 7, y + 10, ch[0], true, 8, StatusInk(ch[1]));
-                                    refX += w + 8;
+                                    c.Rect(chipX, y, w, 14, StatusFill(ch[1]));
+                                    c.Text(chipX + 7, y + 10, ch[0], true, 8, StatusInk(ch[1]));
+                                    chipX += w + 8;
                                 }
-                                c.Text(refX + 6, y + 10, "Each requirement of the specification, what this submittal provides and where it is shown.", false, 8, MUTED);
+                                c.Text(chipX + 6, y + 10, "Each requirement of the specification, what this submittal provides and where it is shown.", false, 8, MUTED);
                                 y += 22;
                             }
                             else
@@ -735,7 +735,7 @@ namespace CyreVan.AISearch
                         List<string[]> dev = cmRows.Where(r =>
                             ItemMatches(r[0], no, it) && SubmittalData.Status(r[4]) != "Complies" && SubmittalData.Status(r[4]) != "N/A").ToList();
                         int first = itemStart[no], count = itemPages[no].Count;
-                        Draw(fout, 612, 792, c => Divider(c, d, no, it, first + 1, first + count, dev, cmRows.Count(r => ItemMatches(r[0], no, it))));
+                        Draw(fout, PW, PH, c => Divider(c, d, no, it, first + 1, first + count, dev, cmRows.Count(r => ItemMatches(r[0], no, it))));
                         // Copied in runs of the same source PDF.
                         List<int[]> pagesHere = itemPages[no];
                         for (int j = 0; j < pagesHere.Count;)
@@ -784,13 +784,13 @@ namespace CyreVan.AISearch
                             foreach (KeyValuePair<int, Placed> p in placed.Where(pp => pp.Value.Item == kv.Key && (wantPdf == 0 || pp.Value.Pdf == wantPdf) && (wantPage == 0 || pp.Value.SrcPage == wantPage)))
                             {
                                 IntPtr fp = PdfEdit.FPDF_LoadPage(fout, p.Key);
-                                var qx = PdfEdit.Find(fp, phrase, 40);
+                                var rects = PdfEdit.Find(fp, phrase, 40);
                                 PdfEdit.FPDF_ClosePage(fp);
-                                if (qx.Count == 0) continue;
+                                if (rects.Count == 0) continue;
                                 List<float[]> list;
                                 if (!ev.TryGetValue(p.Key, out list)) ev[p.Key] = list = new List<float[]>();
-                                list.AddRange(qx);
-                                hits += qx.Count;
+                                list.AddRange(rects);
+                                hits += rects.Count;
                             }
                             if (hits == 0) res.Missed.Add("Item " + kv.Key + ": '" + phrase + "'" + (wantPdf > 0 ? " on PDF " + wantPdf + (wantPage > 0 ? " p" + wantPage : "") : ""));
                             else res.Highlights++;
@@ -817,7 +817,7 @@ namespace CyreVan.AISearch
                     byte[] bytes = PdfEdit.Save(fout);
                     var marks = entries.Select(e => new KeyValuePair<string, int>(e.Title, e.Page - 1)).ToList();
                     bytes = PdfTail.Finish(bytes, marks,
-                            d.I("title") + " - " + d.I("project"), d.I("prepared_by"), "AI Search tool created by QuaveVan, made for CyreVan & Company.", links.Select(l => new[] { l[0], l[1], 792 - l[4], l[3], 792 - l[2], l[5] }).ToList());
+                            d.I("title") + " - " + d.I("project"), d.I("prepared_by"), "AI Search tool created by QuaveVan, made for CyreVan & Company.", links.Select(l => new[] { l[0], l[1], PH - l[4], l[3], PH - l[2], l[5] }).ToList());
                     Directory.CreateDirectory(Path.GetDirectoryName(outPath));
                     File.WriteAllBytes(outPath, bytes);
                     res.Pages = n;
@@ -934,7 +934,7 @@ namespace CyreVan.AISearch
             }
             y += 26;
             // The items, numbered 1..n with the tags they are filed under.
-            var rows2 = d.Items.Select(kv => new[]
+            var itemRows = d.Items.Select(kv => new[]
             {
                 kv.Key.ToString(CultureInfo.InvariantCulture), ItemTitle(kv.Value),
                 SubmittalData.F(kv.Value, "tags"),
@@ -946,14 +946,14 @@ namespace CyreVan.AISearch
             // The item rows may use everything above the status block, less a header
             // and some room between the two.
             float coverRowSpace = coverBottom - 22 - y - 24;
-            List<int> cur2 = Paginate(rows2, coverCols, 8.2f, coverRowSpace, 1)[0];
-            float dy = DrawTable(c, 54, y, coverCols, rows2, cur2, 8.2f, -1);
-            if (cur2.Count < rows2.Count) c.Text(54, dy + 12, (rows2.Count - cur2.Count) + " more item" + (rows2.Count - cur2.Count == 1 ? "" : "s") + " in the transmittal and the contents.", false, 8, MUTED);
+            List<int> shown = Paginate(itemRows, coverCols, 8.2f, coverRowSpace, 1)[0];
+            float dy = DrawTable(c, 54, y, coverCols, itemRows, shown, 8.2f, -1);
+            if (shown.Count < itemRows.Count) c.Text(54, dy + 12, (itemRows.Count - shown.Count) + " more item" + (itemRows.Count - shown.Count == 1 ? "" : "s") + " in the transmittal and the contents.", false, 8, MUTED);
             string orig = d.I("date");
-            string censored = orig.Length > 0 ? orig : DateTime.Now.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture);
+            string date = orig.Length > 0 ? orig : DateTime.Now.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture);
             var rows = new List<string[][]> {
                 new[] { new[] { "Contractor", d.I("submitted_to") }, new[] { "Engineer", d.I("engineer") }, new[] { "Prepared by", d.I("prepared_by").Length > 0 ? d.I("prepared_by") : "CyreVan & Company" } },
-                new[] { new[] { "Date", censored }, new[] { "SW&Co. job no.", d.I("sw_job_no") }, new[] { "Submittal no.", d.I("submittal_no") + (d.I("revision").Length > 0 ? "  Rev. " + d.I("revision") : "") } },
+                new[] { new[] { "Date", date }, new[] { "SW&Co. job no.", d.I("sw_job_no") }, new[] { "Submittal no.", d.I("submittal_no") + (d.I("revision").Length > 0 ? "  Rev. " + d.I("revision") : "") } },
             };
             float b = Grid(c, 54, coverBottom, 504, rows, 36);
             // The two review cells, left blank for the reviewers.
@@ -971,25 +971,25 @@ namespace CyreVan.AISearch
             c.Rect(x, y - 8, 9, 9, WHITE, INK, 0.8f);
             if (on)
             {
-                c.Line(x + 1.8f, y - 3.5f, x + 3.8f, y - 1.2f, INK, DevLead);
-                c.Line(x + 3.8f, y - 1.2f, x + 7.4f, y - 6.6f, INK, DevLead);
+                c.Line(x + 1.8f, y - 3.5f, x + 3.8f, y - 1.2f, INK, 1.3f);
+                c.Line(x + 3.8f, y - 1.2f, x + 7.4f, y - 6.6f, INK, 1.3f);
             }
             c.Text(x + 14, y, label, false, DevSize, INK);
         }
 
         private static void Transmittal(SubCanvas c, SubmittalData d, Col[] cols, List<string[]> rows, List<int> which, int part, int total, List<Entry> entries)
         {
-            Header(c, d, "Transmittal", 54);
+            Header(c, d, "Transmittal", M);
             float y;
             if (part == 0)
             {
                 c.Text(54, 108, "Transmittal", true, 22, INK);
                 y = 128;
-                string censored = d.I("date").Length > 0 ? d.I("date")
+                string date = d.I("date").Length > 0 ? d.I("date")
                     : DateTime.Now.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture);
                 var fields = new[] {
                     new[] { "To", d.I("submitted_to"), "From", "CyreVan & Company" }, new[] { "Attention", d.I("attention"), "Prepared by", d.I("prepared_by") },
-                    new[] { "Project", d.I("project"), "Date", censored }, new[] { "Specification", d.I("spec_sections"), "Submittal no.", d.I("submittal_no") + (d.I("revision").Length > 0 ? "  Rev. " + d.I("revision") : "") },
+                    new[] { "Project", d.I("project"), "Date", date }, new[] { "Specification", d.I("spec_sections"), "Submittal no.", d.I("submittal_no") + (d.I("revision").Length > 0 ? "  Rev. " + d.I("revision") : "") },
                     new[] { "Engineer", d.I("engineer"), "SW&Co. job no.", d.I("sw_job_no") } };
                 y = Grid(c, 54, y, 504, fields.Select(r => new[] { new[] { r[0], r[1] }, new[] { r[2], r[3] } }).ToList(), 35) + 20;
                 c.Text(54, y, "We are sending", false, 8, MUTED);
@@ -1009,7 +1009,6 @@ namespace CyreVan.AISearch
                 y += 22;
             }
             else { c.Text(54, 108, "Transmittal (continued)", true, 16, INK); y = 122; }
-            y += 0;
             y = DrawTable(c, 54, y, cols, rows, which, 8, -1) + 16;
             if (part == 0)
             {
@@ -1034,12 +1033,12 @@ namespace CyreVan.AISearch
                 // Grown to fill what is left above the signature lines.
                 float remH = 680 - y;
                 var remLines = SubFont.Wrap(remarks, false, 9, 484);
-                float remLines_w = Math.Min(remH - 8, remLines.Count * 11.5f + 16);
-                c.Rect(54, y, 504, Math.Max(26, remLines_w), WHITE, LINE, 0.8f);
+                float remBoxH = Math.Min(remH - 8, remLines.Count * 11.5f + 16);
+                c.Rect(54, y, 504, Math.Max(26, remBoxH), WHITE, LINE, 0.8f);
                 float remY = y + 6;
                 foreach (string l in remLines)
                 {
-                    if (remY + 11 > y + remLines_w) break;
+                    if (remY + 11 > y + remBoxH) break;
                     c.Text(64, remY + 9, l, false, 9, INK);
                     remY += 11.5f;
                 }
@@ -1056,7 +1055,7 @@ namespace CyreVan.AISearch
         private static void Divider(SubCanvas c, SubmittalData d, int no, Dictionary<string, string> it,
             int from, int to, List<string[]> issues, int rowsForItem)
         {
-            Header(c, d, "Item " + no, 54);
+            Header(c, d, "Item " + no, M);
             c.Text(54, 136, "Item " + no + " of " + d.Items.Count, true, 11, AMBERDK);
             float y = c.Para(54, 150, 504, ItemTitle(it), true, 28, INK, 1.12f) + 10;
             List<string> tags = Tags(it);
@@ -1079,14 +1078,14 @@ namespace CyreVan.AISearch
                         rowsForItem == 0 ? new[] { "Compliance", "No requirements listed" } : new[] { "Compliance", status, issues.Count == 0 ? "Complies" : issues.Any(r => SubmittalData.Status(r[4]) == "Deviation") ? "Deviation" : "Clarify" } },
             };
             y = Grid(c, 54, y, 504, rows, 38) + 26;
-            string n = SubmittalData.F(it, "notes");
-            if (n.Length > 0)
+            string notes = SubmittalData.F(it, "notes");
+            if (notes.Length > 0)
             {
-                float bh = SubFont.Wrap(n, false, 10, 504 - 36).Count * 13.5f + 34;
+                float bh = SubFont.Wrap(notes, false, 10, 504 - 36).Count * 13.5f + 34;
                 c.Rect(54, y, 504, bh, SOFT);
                 c.Rect(54, y, 3, bh, AMBER);
                 c.Text(54 + 18, y + 16, "Notes", true, 8.5f, INK);
-                c.Para(54 + 18, y + 22, 504 - 36, n, false, 10, INK, 1.35f);
+                c.Para(54 + 18, y + 22, 504 - 36, notes, false, 10, INK, 1.35f);
                 y += bh + 26;
             }
             if (issues.Count > 0)
@@ -1158,10 +1157,10 @@ namespace CyreVan.AISearch
             public void NewPage(bool first)
             {
                 Close();
-                Pg = PdfEdit.FPDFPage_New(Doc, PdfEdit.FPDF_GetPageCount(Doc), 612, 792);
+                Pg = PdfEdit.FPDFPage_New(Doc, PdfEdit.FPDF_GetPageCount(Doc), PW, PH);
                 if (Pg == IntPtr.Zero) throw new Exception("could not add a page");
                 C = new SubCanvas(Doc, Pg);
-                Header(C, D, Title, 54);
+                Header(C, D, Title, M);
                 if (first) { Y = 96; return; }
                 C.Text(54, 100, Title + " (continued)", true, 13, INK);
                 Y = 118;
@@ -1346,7 +1345,7 @@ namespace CyreVan.AISearch
             IntPtr doc = PdfEdit.FPDF_CreateNewDocument();
             try
             {
-                Draw(doc, 612, 792, c =>
+                Draw(doc, PW, PH, c =>
                 {
                     c.Text(54, 80, "SUBSTITUTION REQUEST FORM", true, 14, INK);
                     c.Text(54, 120, "Date:", false, 10, INK);
@@ -1398,7 +1397,7 @@ namespace CyreVan.AISearch
             Pdfium.Init();
             if (reqs.Count == 0) { res.Problems.Add("no substitution requests"); return res; }
             Func<string, string> one = k => reqs.Select(r => SubmittalData.F(r, k)).FirstOrDefault(v => v.Length > 0) ?? "";
-            string project = one("project"), to = one("to"), c = one("contractor");
+            string project = one("project"), to = one("to"), contractor = one("contractor");
             var d = new SubmittalData();
             d.Info["project"] = project;
             d.Info["office"] = office;
@@ -1407,7 +1406,7 @@ namespace CyreVan.AISearch
             IntPtr doc = PdfEdit.FPDF_CreateNewDocument();
             var docs = new Dictionary<int, Pdfium.Doc>();
             var formPages = new List<int>();
-            var fdate = new Dictionary<string, string> { { "date", date }, { "office", office } };
+            var tokens = new Dictionary<string, string> { { "date", date }, { "office", office } };
             try
             {
                 var f = new Flow { Doc = doc, D = d, Title = "Substitution requests" };
@@ -1417,7 +1416,7 @@ namespace CyreVan.AISearch
                 f.C.Text(54, 138, SubFont.Fit(project, false, 12, 504), false, 12, MUTED);
                 f.Y = Grid(f.C, 54, 156, 504, new List<string[][]>
                 {
-                    new[] { new[] { "To", to }, new[] { "Contractor", c }, new[] { "Date", date } },
+                    new[] { new[] { "To", to }, new[] { "Contractor", contractor }, new[] { "Date", date } },
                     new[] { new[] { "From", "CyreVan & Company" }, new[] { "Requests", reqs.Count.ToString(CultureInfo.InvariantCulture) }, new[] { "Office", office.Length > 0 ? office : "-" } },
                 }, 36) + 18;
                 bool anyForm = reqs.Any(r => SubmittalData.F(r, "form_pages").Length > 0);
@@ -1430,34 +1429,34 @@ namespace CyreVan.AISearch
                 for (int i = 0; i < reqs.Count; i++)
                 {
                     Dictionary<string, string> r = reqs[i];
-                    string who = (i + 1).ToString(CultureInfo.InvariantCulture);
+                    string no = (i + 1).ToString(CultureInfo.InvariantCulture);
                     d.Info["spec_sections"] = SubmittalData.F(r, "spec_section");
-                    string what = "Request " + who + ": " + SubmittalData.F(r, "proposed_manufacturer") + " " + SubmittalData.F(r, "proposed_model");
+                    string what = "Request " + no + ": " + SubmittalData.F(r, "proposed_manufacturer") + " " + SubmittalData.F(r, "proposed_model");
                     bool withForm = SubmittalData.F(r, "form_pages").Length > 0;
 
                     if (withForm)
                     {
                         f.Close();
                         int secStart = PdfEdit.FPDF_GetPageCount(doc);
-                        List<string> why = AddProjectForm(doc, r, pdfs ?? new List<string>(), docs, fdate, new List<string>(), formPages);
-                        if (why.Count > 0) { res.Problems.Add("request " + who + ": " + string.Join("; ", why)); return res; }
+                        List<string> why = AddProjectForm(doc, r, pdfs ?? new List<string>(), docs, tokens, new List<string>(), formPages);
+                        if (why.Count > 0) { res.Problems.Add("request " + no + ": " + string.Join("; ", why)); return res; }
                         f.Marks.Add(new KeyValuePair<string, int>(what + " (project form)", secStart));
                     }
 
-                    f.Title = withForm ? "Attached sheet, substitution request " + who : "Substitution request " + who;
+                    f.Title = withForm ? "Attached sheet, substitution request " + no : "Substitution request " + no;
                     f.NewPage(true);
-                    f.Marks.Add(new KeyValuePair<string, int>(withForm ? "Request " + who + ": attached sheet" : what, PdfEdit.FPDF_GetPageCount(doc) - 1));
+                    f.Marks.Add(new KeyValuePair<string, int>(withForm ? "Request " + no + ": attached sheet" : what, PdfEdit.FPDF_GetPageCount(doc) - 1));
                     f.C.Text(54, 116, withForm ? "Attached Sheet" : "Substitution Request", true, 22, INK);
-                    f.C.TextRight(558, 116, "Request " + who + " of " + reqs.Count, true, 11, AMBERDK);
+                    f.C.TextRight(558, 116, "Request " + no + " of " + reqs.Count, true, 11, AMBERDK);
                     f.C.Text(54, 134, SubFont.Fit(project, false, 11, 504), false, 11, MUTED);
                     f.Y = Grid(f.C, 54, 150, 504, new List<string[][]>
                     {
-                        new[] { new[] { "To", to }, new[] { "Contractor", c }, new[] { "Date", date } },
+                        new[] { new[] { "To", to }, new[] { "Contractor", contractor }, new[] { "Date", date } },
                         new[] { new[] { "Specification section", SubmittalData.F(r, "spec_section") }, new[] { "Paragraph", SubmittalData.F(r, "paragraph") }, new[] { "Reply needed by", SubmittalData.F(r, "deadline") } },
                     }, 36) + 6;
                     if (withForm)
                     {
-                        FlowPara(f, "Supporting information for request " + who + " on the project's substitution request form"
+                        FlowPara(f, "Supporting information for request " + no + " on the project's substitution request form"
                             + (SubmittalData.F(r, "form_source").Length > 0 ? " (" + SubmittalData.F(r, "form_source") + ")" : "")
                             + ", including the point-by-point comparative data.", false, 9, MUTED);
                     }
@@ -1490,14 +1489,14 @@ namespace CyreVan.AISearch
                     }
                     if (withForm)
                     {
-                        AddProductData(f, r, pdfs, docs, formPages, who, res);
+                        AddProductData(f, r, pdfs, docs, formPages, no, res);
                         if (res.Problems.Count > 0) return res;
                         continue;
                     }
 
                     // The review block: the company is named, and the reviewer's name,
                     // signature and date are left blank.
-                    if (f.Y + 140 > 792 - 44) f.NewPage(false);
+                    if (f.Y + 140 > PH - 44) f.NewPage(false);
                     f.Y += 10;
                     f.Y = Grid(f.C, 54, f.Y, 504, new List<string[][]>
                     {
@@ -1517,7 +1516,7 @@ namespace CyreVan.AISearch
                     f.C.Text(66, yy + 75, "Remarks", false, 8, MUTED);
                     f.C.Line(104, yy + 76, 546, yy + 76, RULE);
                     f.Y = yy + 84;
-                    AddProductData(f, r, pdfs, docs, formPages, who, res);
+                    AddProductData(f, r, pdfs, docs, formPages, no, res);
                     if (res.Problems.Count > 0) return res;
                 }
                 f.Close();

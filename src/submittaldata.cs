@@ -164,19 +164,19 @@ namespace CyreVan.AISearch
                 if (Regex.IsMatch(rest, @"^\s*(all|whole|every)", RegexOptions.IgnoreCase))
                 { list.Add(new int[] { num, 0 }); continue; }
                 // Counts the pairs before this PDF, so that one adding nothing is reported below.
-                var any = list.Count;
+                var before = list.Count;
                 // Ranges are tried before single numbers, so "1-4" becomes one range and not the
                 // two pages 1 and 4. A stray digit in words such as "p2" is read as a page.
                 foreach (Match r in Regex.Matches(rest, @"(\d+)\s*(?:-|–|to)\s*(\d+)|(\d+)"))
                 {
                     if (r.Groups[3].Success) { list.Add(new int[] { num, int.Parse(r.Groups[3].Value) }); continue; }
-                    var a2 = int.Parse(r.Groups[1].Value); var b = int.Parse(r.Groups[2].Value);
+                    var a = int.Parse(r.Groups[1].Value); var b = int.Parse(r.Groups[2].Value);
                     // A backwards or oversized range adds no pages, but the later parts are still
                     // read; problem keeps only the last message found.
-                    if (b < a2 || b - a2 > 400) { problem = "page range " + a2 + "-" + b + " does not make sense"; continue; }
-                    for (int k = a2; k <= b; k++) list.Add(new int[] { num, k });
+                    if (b < a || b - a > 400) { problem = "page range " + a + "-" + b + " does not make sense"; continue; }
+                    for (int k = a; k <= b; k++) list.Add(new int[] { num, k });
                 }
-                if (list.Count == any) problem = "PDF " + num + " is named without page numbers (write 'PDF " + num + " p1-3' or 'PDF " + num + " all')";
+                if (list.Count == before) problem = "PDF " + num + " is named without page numbers (write 'PDF " + num + " p1-3' or 'PDF " + num + " all')";
             }
             return list;
         }
