@@ -136,9 +136,9 @@ internal class TitleBar : Panel
         Image logo = Logo(); float x = 78f;
         // The logo is scaled to 22 px high with its aspect kept, so a 200×50 image draws 88 px
         // wide; x then moves past it for the divider and name.
-        if (logo != null) { float w = 22f; float lw = logo.Width * w / logo.Height;
+        if (logo != null) { float h = 22f; float lw = logo.Width * h / logo.Height;
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-            g.DrawImage(logo, new RectangleF(x, 14f, lw, w)); x += lw; }
+            g.DrawImage(logo, new RectangleF(x, 14f, lw, h)); x += lw; }
         else { Size lw = TextRenderer.MeasureText("CYREVAN", Theme.H2);
             Draw.Text(g, "CYREVAN", Theme.H2, Theme.Text, new RectangleF(x, 8f, lw.Width + 4, 34f)); x += lw.Width; }
         // thin rule then the AI Search name, just right of the logo

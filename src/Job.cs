@@ -296,7 +296,7 @@ namespace CyreVan.AISearch
             // The final state is Cancelled when the whole job was cancelled, even if this role had
             // saved a report.
             Move(r, Cancelled ? RunState.Cancelled : ok ? RunState.Saved : RunState.Failed, (Cancelled ? "Cancelled" : res) + (ok ? "  ·  " + Math.Max(1, (int)Math.Round(min)) + " min" : ""), ok ? "Report saved" : U.Clip(res, 60));
-            Usage.Track(Cancelled ? "search cancelled" : ok ? (r.Key == "sub" ? "submittal saved" : "report saved") : "search failed", r.Nice + "  ·  " + Name, Math.Max(1, (int)Math.Round(min)) + " min" + (ok || Cancelled ? "" : "  ·  " + U.Clip(res, TimeoutMinutes)));
+            Usage.Track(Cancelled ? "search cancelled" : ok ? (r.Key == "sub" ? "submittal saved" : "report saved") : "search failed", r.Nice + "  ·  " + Name, Math.Max(1, (int)Math.Round(min)) + " min" + (ok || Cancelled ? "" : "  ·  " + U.Clip(res, 120)));
             return res;
         }
 
@@ -542,7 +542,7 @@ namespace CyreVan.AISearch
                     // Folders are removed after 3 days without a change to job.json (or to the
                     // folder itself when it has none), unless Keep is set. A folder with an
                     // unreadable job.json is removed too.
-                    if ((m == null || !m.Keep) && last < DateTime.Now.AddDays(-3)) U.DeleteTree(d);
+                    if ((m == null || !m.Keep) && last < DateTime.Now.AddDays(-KeepDays)) U.DeleteTree(d);
                 }
             }
             catch (Exception e) { U.Note("clean old jobs", e); }
@@ -797,7 +797,7 @@ namespace CyreVan.AISearch
 
         // Launch the assistant once: the task on the command line, the guide piped to stdin.
         // Returns the exit code, -1 when it could not start, -8 when cancelled, -9 at the time limit.
-        private int Launch(string template, string prompt, string payload, Role r, string logPath, string mcpFile, out string blocked)
+        private int Launch(string template, string task, string payload, Role r, string logPath, string mcpFile, out string blocked)
         {
             blocked = null;
             string self = ExePath();
@@ -812,16 +812,16 @@ namespace CyreVan.AISearch
                 "-c mcp_servers.aisearch.tool_timeout_sec=300";
             // Every tool is also approved by name: an approval request nobody can answer would
             // stop the review.
-            var toolOff = new StringBuilder();
+            var toolApprovals = new StringBuilder();
             // Distinct keeps a name from being approved twice when the submittal tools overlap the
             // common list. Roles other than the submittal role get only the common tools.
             foreach (string t in new[] { "view_page", "lookup", "facts_note_codes", "write_section", "write_table", "save_facts", "substitution_request", "team_lists", "finish_report" }.Concat(r.Key == Role.Submittal.Key ? Mcp.SubToolNames : new string[0]).Distinct())
-                toolOff.Append(" -c mcp_servers.aisearch.tools." + t + ".approval_mode=approve");
+                toolApprovals.Append(" -c mcp_servers.aisearch.tools." + t + ".approval_mode=approve");
             // Template placeholders are replaced literally. {MCPCODEX} and {MCPCODEXTOOLS} go in
             // unquoted because each already holds several quoted -c options, while path and model
             // values are quoted with U.Q.
-            string args = template.Replace("{PROMPT}", U.Q(prompt)).Replace("{MODEL}", U.Q(string.IsNullOrEmpty(ClaudeModel) ? "sonnet" : ClaudeModel))
-                .Replace("{EFFORT}", EffortFor(r)).Replace("{MCPFILE}", U.Q(mcpFile ?? "")).Replace("{MCPCODEXTOOLS}", toolOff.ToString().Trim()).Replace("{MCPCODEX}", cx).Replace("{ROOT}", U.Q(Work))
+            string args = template.Replace("{PROMPT}", U.Q(task)).Replace("{MODEL}", U.Q(string.IsNullOrEmpty(ClaudeModel) ? "sonnet" : ClaudeModel))
+                .Replace("{EFFORT}", EffortFor(r)).Replace("{MCPFILE}", U.Q(mcpFile ?? "")).Replace("{MCPCODEXTOOLS}", toolApprovals.ToString().Trim()).Replace("{MCPCODEX}", cx).Replace("{ROOT}", U.Q(Work))
                 .Replace("{LASTMSG}", U.Q(Path.Combine(Work, "logs", r.Key + "_last_message.txt")));
 
             var psi = Cli.Psi(Ai.Exe, args, Work);

@@ -34,7 +34,7 @@ namespace CyreVan.AISearch {
         ReviewRows rows;
         Card logCard;
         RichTextBox log;
-        PillButton detailsBtn, cancelBtn, openBtn, newBtn;
+        PillButton detailsBtn, cancelBtn, openBtn, doneBtn;
         bool demo;
         string demoName;
         Label pickSub;
@@ -458,8 +458,7 @@ namespace CyreVan.AISearch {
         void ProviderCard(Provider pr, char letter, Color tint, int y, out Card card, out Label status,
                           out PillButton main, out PillButton signOut, out PillButton alt) {
             card = new Card { Location = new Point(0, y), Size = new Size(W, 124) };
-            var av = new Avatar(letter, tint) { Location = new Point(22, 35) };
-            card.Controls.Add(av);
+            card.Controls.Add(new Avatar(letter, tint) { Location = new Point(22, 35) });
             card.Controls.Add(L(pr.Label, Theme.H2, Theme.Text, 92, 20));
             card.Controls.Add(L("Your own " + pr.Label + " account  ·  " + pr.Plans, Theme.Small, Theme.Muted, 94, 52, 530, 20));
             status = L("Checking...", Theme.Bold, Theme.Muted, 94, 80, 530, 24);
@@ -722,8 +721,7 @@ namespace CyreVan.AISearch {
             SyncHint();
 
             jy += 158;
-            // The retention days are written as a number here and again in OpenRecent's message.
-            keepWork = new MiniCheck("Keep this job's files longer than " + 3 + " days") { Location = new Point(2, jy), Checked = us.keepWorkFiles };
+            keepWork = new MiniCheck("Keep this job's files longer than " + Job.KeepDays + " days") { Location = new Point(2, jy), Checked = us.keepWorkFiles };
             keepWork.CheckedChanged += (s, e) => { us.keepWorkFiles = keepWork.Checked; us.Save(); };
             pPick.Controls.Add(keepWork);
             saveTo = L("", Theme.Small, Theme.Muted, 330, jy + 2, 554, 20);
@@ -877,7 +875,7 @@ namespace CyreVan.AISearch {
         void OpenRecent() {
             if (demo) { AskDialog.Ask(this, "Demo mode", "Recent jobs are not part of the demo. Click Back to end the demo first.", "OK", "Close"); return; }
             var jobs = Job.Recent();
-            if (jobs.Count == 0) { AskDialog.Ask(this, "No recent jobs", "Jobs are kept for " + 3 + " days after a run (or longer with \"Keep this job's working files\").", "OK", "Close"); return; }
+            if (jobs.Count == 0) { AskDialog.Ask(this, "No recent jobs", "Jobs are kept for " + Job.KeepDays + " days after a run (or longer with \"Keep this job's working files\").", "OK", "Close"); return; }
 
             var labels = jobs.Select(kv => {
                 var m = kv.Value;
@@ -981,9 +979,9 @@ namespace CyreVan.AISearch {
             cancelBtn.Click += (s, e) => CancelRun();
             openBtn = B("Open folder", BtnKind.Secondary, 0, 0, 160);
             openBtn.Click += (s, e) => OpenFolder(view != null && view.Out != null ? view.Out : ReviewRoot());
-            newBtn = B("Done", BtnKind.Primary, 0, 0, 130);
-            newBtn.Visible = false;
-            newBtn.Click += (s, e) => DoneWith(view);
+            doneBtn = B("Done", BtnKind.Primary, 0, 0, 130);
+            doneBtn.Visible = false;
+            doneBtn.Click += (s, e) => DoneWith(view);
 
             logCard = new Card { Fill = Color.FromArgb(11, 14, 18) };
             log = new RichTextBox { ReadOnly = true, BackColor = Color.FromArgb(11, 14, 18), ForeColor = Theme.Muted,
@@ -992,7 +990,7 @@ namespace CyreVan.AISearch {
             DarkMode.Scrollbars(log, false);
 
             rows.Open += it => OpenFile(it.File);
-            pRun.Controls.AddRange(new Control[] { runHead, elapsed, runSub, prog, rows, detailsBtn, anotherBtn, cancelBtn, openBtn, newBtn, logCard });
+            pRun.Controls.AddRange(new Control[] { runHead, elapsed, runSub, prog, rows, detailsBtn, anotherBtn, cancelBtn, openBtn, doneBtn, logCard });
             pRun.Resize += (s, e) => Relayout();
         }
 
@@ -1012,9 +1010,9 @@ namespace CyreVan.AISearch {
             // Start another shows only while a real job is being watched; Done shows only once the
             // watched slot has finished.
             anotherBtn.Visible = run && !view.IsDemo;
-            newBtn.Visible = view != null && !view.Running;
+            doneBtn.Visible = view != null && !view.Running;
             int rx = W; // right edge left over
-            if (newBtn.Visible) { newBtn.Location = new Point(rx - newBtn.Width, barY); rx -= newBtn.Width + 10; }
+            if (doneBtn.Visible) { doneBtn.Location = new Point(rx - doneBtn.Width, barY); rx -= doneBtn.Width + 10; }
             openBtn.Location = new Point(rx - openBtn.Width, barY); rx -= openBtn.Width + 10;
             cancelBtn.Location = new Point(rx - cancelBtn.Width, barY); cancelBtn.Visible = run;
             cancelBtn.Enabled = run && !view.Cancelling;
@@ -1067,7 +1065,7 @@ namespace CyreVan.AISearch {
             ShowPage(pRun, 3);
             Relayout(); rows.Invalidate();
             UpdateJobs();
-            if (!s.Running) newBtn.Focus();
+            if (!s.Running) doneBtn.Focus();
         }
 
         void AppendLog(string s, int kind) {
@@ -1125,8 +1123,7 @@ namespace CyreVan.AISearch {
                 }
             }
             string act;
-            double v = s.Job.Overall(out act);
-            s.FanTarget = v;
+            s.FanTarget = s.Job.Overall(out act);
             s.FanStatus = s.Cancelling ? "Stopping..." : act;
             foreach (var it in s.Items) {
                 Job.RoleProg rp = s.Job.ProgOf(it.Role);
@@ -1351,7 +1348,7 @@ namespace CyreVan.AISearch {
             if (s.Took == TimeSpan.Zero) s.Took = s.Clock.Elapsed;
             // The folder opens by itself only when the user is looking at this slot and the window
             // is active. Otherwise a Cue message or a toast points to it.
-            bool on = view == s && pRun.Visible, active = on && ActiveForm == (Form)this;
+            bool on = view == s && pRun.Visible, active = on && ActiveForm == this;
             if (view == s) ShowSlotQuiet(s);
             if (on) s.Seen = true;
             UpdateJobs();
@@ -1381,7 +1378,7 @@ namespace CyreVan.AISearch {
             elapsed.Text = s.Took.ToString("h\\:mm\\:ss");
             fan.Target = s.FanTarget; fan.Status = s.FanStatus;
             fan.Done = s.FanDone; fan.Failed = s.FanFailed; rows.Invalidate(); Relayout();
-            if (pRun.Visible) newBtn.Focus();
+            if (pRun.Visible) doneBtn.Focus();
         }
 
         void CancelRun() {
