@@ -551,9 +551,9 @@ namespace CyreVan.AISearch {
                     }
                 }
             }
-            var lumped = tableCount.Where(kv => kv.Value > 3).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).ToList();
-            if (lumped.Count > 0) fails.Add("repeats itself in table cells (" + lumped.Count + " phrases): "
-                + string.Join("; ", lumped.Take(5).Select(kv => "\"" + (kv.Key.Length > 70 ? kv.Key.Substring(0, 70) : kv.Key) + "\" x" + kv.Value))
+            var repeats = tableCount.Where(kv => kv.Value > 3).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).ToList();
+            if (repeats.Count > 0) fails.Add("repeats itself in table cells (" + repeats.Count + " phrases): "
+                + string.Join("; ", repeats.Take(5).Select(kv => "\"" + (kv.Key.Length > 70 ? kv.Key.Substring(0, 70) : kv.Key) + "\" x" + kv.Value))
                 + " (say each once above its table; rows keep only what differs)");
 
             // The kit forbids a schedule as a table AND as a text block: one display only. A visible <pre> with at
@@ -584,16 +584,15 @@ namespace CyreVan.AISearch {
             }
             // Counts every "<script" in the raw page, including ones with attributes that the
             // balance check above does not read.
-            int n1 = CountStr(h, "<script");
-            if (n1 < 3) fails.Add("theme, usability and nav scripts are required (found " + n1 + " scripts)");
+            int scriptCount = CountStr(h, "<script");
+            if (scriptCount < 3) fails.Add("theme, usability and nav scripts are required (found " + scriptCount + " scripts)");
 
-            Dictionary<string, int> c2 = p.Counts;
-            Func<string, int> Cc = c => { int v; return c2.TryGetValue(c, out v) ? v : 0; };
-            // hi null means no upper bound. lo1 == hi means exactly that many.
-            Action<string, int, int?> K = (c, lo1, hi) => {
+            Func<string, int> Cc = c => { int v; return p.Counts.TryGetValue(c, out v) ? v : 0; };
+            // max null means no upper bound. min == max means exactly that many.
+            Action<string, int, int?> CheckClassCount = (c, min, max) => {
                 int v = Cc(c);
-                if (v < lo1 || (hi != null && v > hi.Value))
-                    fails.Add("class " + c + " count " + v + " (need " + (hi != null && hi.Value == lo1 ? lo1.ToString() : lo1 + " to " + (hi != null ? hi.Value.ToString() : "many")) + ")");
+                if (v < min || (max != null && v > max.Value))
+                    fails.Add("class " + c + " count " + v + " (need " + (max != null && max.Value == min ? min.ToString() : min + " to " + (max != null ? max.Value.ToString() : "many")) + ")");
             };
             if (Cc("theme") != 1 || !seen.Contains("themeBtn")) fails.Add("theme button missing or duplicated");
             if (Cc("hero") != 1) fails.Add("hero header missing");
@@ -619,9 +618,9 @@ namespace CyreVan.AISearch {
             string mails = string.Join(" ", Regex.Matches(body, "<div class=\"mail\".*?</div>\\s*</div>", RegexOptions.Singleline)
                 .Cast<Match>().Select(m => m.Value));
             if (kind == "est") {
-                K("next", 1, 1);
-                K("cpq", 1, 1);
-                K("kpi", 4, null);
+                CheckClassCount("next", 1, 1);
+                CheckClassCount("cpq", 1, 1);
+                CheckClassCount("kpi", 4, null);
                 if (Cc("fold") > 0 || Cc("mail") > 0) fails.Add("Estimator page has folds or emails");
                 var grp = Regex.Match(body, "<section id=\"groups\">.*?</section>", RegexOptions.Singleline);
                 if (grp.Success) {
@@ -641,7 +640,7 @@ namespace CyreVan.AISearch {
                 PlainWords(body, grp, fails);
             }
             if (kind == "eng") {
-                K("next", 1, 1);
+                CheckClassCount("next", 1, 1);
                 if (Cc("mail") > 0 || Cc("clr") > 0 || Cc("fillp") > 0)
                     fails.Add("drafted email on the Engineer page: list each email in the Emails needed table (send to, about, why, attach, status) instead");
                 var emails = Regex.Match(body, "<section id=\"emails\">.*?</section>", RegexOptions.Singleline);
@@ -653,10 +652,10 @@ namespace CyreVan.AISearch {
                     fails.Add("price in the Emails needed table");
             }
             if (kind == "bod") {
-                K("next", 1, 1);
-                K("kpi", 4, null);
-                K("fold", 1, null);
-                K("mail", 1, null);
+                CheckClassCount("next", 1, 1);
+                CheckClassCount("kpi", 4, null);
+                CheckClassCount("fold", 1, null);
+                CheckClassCount("mail", 1, null);
                 if (Cc("clr") > 0) fails.Add("BOD page has send-lock pills (.clr); outreach emails carry no send lock");
                 if (Regex.IsMatch(mails, @"\$\s?\d")) fails.Add("price in an email");
                 string specWords = string.Join(" ", Regex.Matches(body, "<ol class=\"rfi\" id=\"sw-[^\"]*\">.*?</ol>", RegexOptions.Singleline)
@@ -665,10 +664,10 @@ namespace CyreVan.AISearch {
                     fails.Add("proposed spec wording contains sole-source or no-substitution language");
             }
             if (kind == "inp") {
-                K("legend", 1, 1);
-                K("pdbox", 1, null);
-                K("fold", 1, null);
-                K("wi", 1, null);
+                CheckClassCount("legend", 1, 1);
+                CheckClassCount("pdbox", 1, null);
+                CheckClassCount("fold", 1, null);
+                CheckClassCount("wi", 1, null);
                 if (Cc("next") > 0 || Cc("kpi") > 0 || Cc("vsw") > 0)
                     fails.Add("In-Process page has Do this next, count tiles or a view switch");
                 // Every section whose id is not one of these fixed ones counts as a product group.
@@ -683,7 +682,7 @@ namespace CyreVan.AISearch {
             var report = new StringBuilder();
             foreach (string wn in warns.Take(8)) report.AppendLine("warn: " + wn);
             report.AppendLine("kit check: " + fileName + " | tables " + p.Tables.Count + ", folds " + Cc("fold") + ", hcards " + Cc("hcard")
-                + ", ids " + seen.Count + ", scripts " + n1 + " | " + (fails.Count != 0 ? "FAIL " + fails.Count : "PASS"));
+                + ", ids " + seen.Count + ", scripts " + scriptCount + " | " + (fails.Count != 0 ? "FAIL " + fails.Count : "PASS"));
             foreach (string fl in fails.Take(25)) report.AppendLine("FAIL: " + fl);
             pass = fails.Count == 0;
             return report.ToString().TrimEnd();
@@ -845,7 +844,7 @@ namespace CyreVan.AISearch {
                 if (unknown.Count > 0)
                     fails.Add("not a FACTS note code (find it with facts_note_codes and copy it exactly; <kbd> is only for FACTS codes) (" + unknown.Count + "): "
                         + string.Join("; ", unknown.Take(6).Select(c => {
-                            var near = Facts.Search(c, (string)null, 1);
+                            var near = Facts.Search(c, null, 1);
                             return c + (near.Count > 0 ? " (closest: " + near[0].Id + ")" : "");
                         })));
             }

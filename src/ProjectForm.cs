@@ -382,7 +382,7 @@ namespace CyreVan.AISearch
         private static List<float[]> Regions(Hit h)
         {
             var s = h.S;
-            var rules = new List<float[]>();
+            var regions = new List<float[]>();
 
             // a rule on the label's own line, starting at or after the label
             var right = s.Rules.Where(r => Math.Abs(r[1] - h.Base) <= 5f && r[2] >= h.X2 + 15f && r[0] >= h.X2 - 10f)
@@ -414,7 +414,7 @@ namespace CyreVan.AISearch
                     rightMargin = g.X1 - 6f;
             }
 
-            rules.Add(new[] { leftMargin, rightMargin, firstTop });
+            regions.Add(new[] { leftMargin, rightMargin, firstTop });
 
             // passage lines underneath: blanked-out sentences under "Arrangements:" etc.
             float prev = right != null ? right[1] : h.Base;
@@ -426,14 +426,14 @@ namespace CyreVan.AISearch
                 if (r[1] - prev > 32f) break; // a genuinely blank line between answer lines
                 // The region list is capped at seven: the first line plus at most six passage
                 // lines.
-                if (rules.Count >= 7) break;
+                if (regions.Count >= 7) break;
                 float top = prev;
                 bool text = s.Chars.Any(g => Printed(g) && g.Y2 > top + 2f && g.Y1 < r[1] - 1f && g.X2 > r[0] && g.X1 < r[2]);
                 if (text) break;              // reached the page's own printed text
-                rules.Add(new[] { r[0] + 2f, r[2] - 2f, r[1] - 2.2f });
+                regions.Add(new[] { r[0] + 2f, r[2] - 2f, r[1] - 2.2f });
                 prev = r[1];
             }
-            return rules;
+            return regions;
         }
 
         private static void Write(Sheet s, List<float[]> regions, string text, string label, List<string> notes)

@@ -110,8 +110,7 @@ namespace CyreVan.AISearch {
                 return null;
             });
             test("Report check catches broken characters and glued numbers", delegate {
-                Role eb = Role.ByKey("est");
-                string prompt = Prompts.Get(eb);
+                string prompt = Prompts.Get(Role.ByKey("est"));
                 bool okBroken;
                 string outBroken = Checker.Run(Kit.Assemble(prompt, "Self test", "<h1>Self test</h1><p>Broken � character, breaker rated65kA.</p>"), "est", Prompts.ValidatorCode(prompt), "self test.html", out okBroken);
                 if (okBroken) return "a bad page passed";
@@ -122,17 +121,16 @@ namespace CyreVan.AISearch {
             // One phrase repeated across many table cells reads as padding, and a
             // schedule shown both as a table and as text is noise.
             test("Report check catches repeated wording and a schedule shown twice", delegate {
-                Role rc = Role.ByKey("est");
-                string pc = Prompts.Get(rc);
+                string prompt = Prompts.Get(Role.ByKey("est"));
                 // The helper builds a six-row table in which the first n rows carry the same
                 // phrase and the rest carry their own distinct text. The cases n=4 and n=3 fix the
                 // threshold: four matching cells are flagged and three are not.
                 Func<string, string, int, string, string> mk = delegate(string head, string phrase, int n, string extra) {
                     StringBuilder b = new StringBuilder();
                     for (int k = 0; k < 6; k++) b.Append("<tr><td>EF-" + k + "</td><td>" + (k < n ? phrase : "Fan " + k + " runs on its own schedule today.") + "</td></tr>");
-                    return Kit.Assemble(pc, "Self test", "<h1>Self test</h1><div class=\"tw\"><table><thead><tr><th>Tag</th><th>" + head + "</th></tr></thead><tbody>" + b + "</tbody></table></div>" + extra);
+                    return Kit.Assemble(prompt, "Self test", "<h1>Self test</h1><div class=\"tw\"><table><thead><tr><th>Tag</th><th>" + head + "</th></tr></thead><tbody>" + b + "</tbody></table></div>" + extra);
                 };
-                Func<string, string> run = delegate(string pg) { bool ok; return Checker.Run(pg, "est", Prompts.ValidatorCode(pc), "self test.html", out ok); };
+                Func<string, string> run = delegate(string pg) { bool ok; return Checker.Run(pg, "est", Prompts.ValidatorCode(prompt), "self test.html", out ok); };
                 string note = "Carry this requirement where its condition applies.";
                 if (run(mk("Note", note, 4, "")).IndexOf("repeats itself", StringComparison.Ordinal) < 0) return "a phrase in 4 table cells was not caught";
                 if (run(mk("Note", note, 3, "")).IndexOf("repeats itself", StringComparison.Ordinal) >= 0) return "a phrase in 3 table cells was flagged";
@@ -180,7 +178,7 @@ namespace CyreVan.AISearch {
                 return null;
             });
             test("Group splits: louvers, fans, air devices, terminal units, attenuators, access doors", delegate {
-                Func<string, int[]> run = delegate(string h) { List<string> lu = new List<string>(), co = new List<string>(); Checker.SplitCheck(h, lu, co); return new[] { lu.Count, co.Count }; };
+                Func<string, int[]> run = delegate(string h) { List<string> lump = new List<string>(), vague = new List<string>(); Checker.SplitCheck(h, lump, vague); return new[] { lump.Count, vague.Count }; };
                 // Each of these names one group and passes.
                 foreach (string h in new[] {
                     "Stationary louvers, hurricane-rated", "Motorized louvers, wind-driven rain",
@@ -260,7 +258,7 @@ namespace CyreVan.AISearch {
                     Facts.Code c = Facts.Get(id);
                     return c == null ? id + " missing" : (c.Ready == s ? null : id + " reads: " + c.Ready.Replace("\n", " | "));
                 };
-                string e =
+                return
                     expect("MSX-DX-EH", "Model MSX non-gas-fired make-up air units\n- Packaged DX cooling\n- Electric heat\n- Birdscreen\n- 18\" galvanized roof curb\n- NEMA-rated disconnect\n- Aluminum mesh weatherhood\n- MERV 8 filters") ??
                     expect("ICD-45-MAN", "Model ICD-45 insulated control damper with thermally broken frame and blades\n- No actuator (manual)") ??
                     expect("ATE", "Model ATE curb extension providing added height and sound attenuation") ??
@@ -269,7 +267,6 @@ namespace CyreVan.AISearch {
                         return c.Parts.Items.Any(delegate(string i) { return i.StartsWith("-", StringComparison.Ordinal) || i.Contains(" / - "); });
                     }) ? "a bullet still carries import marks" : null) ??
                     (Facts.Get("CUBE").Parts.Items.Any(delegate (string i) { return i.StartsWith("Belt-drive construction", StringComparison.Ordinal); }) ? "a bullet repeats the heading" : null);
-                return e;
             });
             test("FACTS search: words in any order, other spellings, typos, categories", delegate {
                 Func<string, Func<Facts.Code, bool>, string[], string> q = delegate(string text, Func<Facts.Code, bool> keep, string[] want) {
@@ -334,13 +331,13 @@ namespace CyreVan.AISearch {
                 try {
                     string book = "AI Search self test book " + Guid.NewGuid().ToString("N").Substring(0, 6);
                     TeamLists.Book(dir, book, new Dictionary<string, List<string[]>> { { "facts", rows } });
-                    FactsJobs.Saved r2 = FactsJobs.FromWorkbook(Path.Combine(dir, TeamLists.BookName(book)), out why);
-                    if (r2 == null) return "the team workbook could not be opened: " + why;
+                    FactsJobs.Saved fromBook = FactsJobs.FromWorkbook(Path.Combine(dir, TeamLists.BookName(book)), out why);
+                    if (fromBook == null) return "the team workbook could not be opened: " + why;
                     // Reading a workbook also saves a job file, which is removed here for the same
                     // reason.
-                    try { File.Delete(r2.Path); } catch { }
-                    if (r2.Job != book || r2.Lines.Count != 2 || r2.Lines[1].Code != "VFD" || r2.Lines[1].Qty != "4" || r2.Lines[0].Check != "Confirm drive")
-                        return "the team workbook was read wrong: " + r2.Job + " / " + string.Join(", ", r2.Lines.Select(delegate(FactsJobs.Line l) { return l.Code + " x" + l.Qty; }));
+                    try { File.Delete(fromBook.Path); } catch { }
+                    if (fromBook.Job != book || fromBook.Lines.Count != 2 || fromBook.Lines[1].Code != "VFD" || fromBook.Lines[1].Qty != "4" || fromBook.Lines[0].Check != "Confirm drive")
+                        return "the team workbook was read wrong: " + fromBook.Job + " / " + string.Join(", ", fromBook.Lines.Select(delegate(FactsJobs.Line l) { return l.Code + " x" + l.Qty; }));
                 } finally { try { U.DeleteTree(dir); } catch { } }
                 return null;
             });
@@ -362,8 +359,7 @@ namespace CyreVan.AISearch {
                 } finally { try { Directory.Delete(dir, true); } catch { } }
             });
             test("Estimator rows must name the product we supply", delegate {
-                Role r = Role.ByKey("est");
-                string prompt = Prompts.Get(r);
+                string prompt = Prompts.Get(Role.ByKey("est"));
                 Func<string, string> page = delegate(string cell) {
                     return Kit.Assemble(prompt, "Self test", "<h1>Self test</h1><section id=\"groups\"><h2>Group by group</h2><div class=\"tw cards lean g3\"><table><thead><tr><th>Group</th><th>Status</th><th>Why</th></tr></thead><tbody><tr><td><b>Flex duct</b></td><td><span class=\"pill bid\">APPROVED</span></td><td>" + cell + "</td></tr></tbody></table></div></section>");
                 };
@@ -477,9 +473,9 @@ namespace CyreVan.AISearch {
                     // Every sample must pass the report check for its review.
                     Role role = Role.All.FirstOrDefault(delegate (Role x) { return r.Key.EndsWith(" - " + x.Nice + ".html", StringComparison.Ordinal); });
                     if (role == null) return r.Key + " is not named for a review";
-                    string check = Prompts.Get(role);
+                    string prompt = Prompts.Get(role);
                     bool passedCheck;
-                    string verdict = Checker.Run(Encoding.UTF8.GetString(r.Value), role.Key, Prompts.ValidatorCode(check), r.Key, out passedCheck);
+                    string verdict = Checker.Run(Encoding.UTF8.GetString(r.Value), role.Key, Prompts.ValidatorCode(prompt), r.Key, out passedCheck);
                     if (!passedCheck) {
                         string firstFail = Array.Find(verdict.Split('\n'), delegate (string l) { return l.StartsWith("FAIL", StringComparison.Ordinal); });
                         return r.Key + " no longer passes the report check: " + (firstFail ?? verdict.Trim());

@@ -184,8 +184,8 @@ namespace CyreVan.AISearch
                                 // The window covers the line before plus the whole line holding
                                 // the name, so a phrase split across those two lines still
                                 // matches.
-                                string line = txt.Substring(from, to - from);
-                                if (BodWords.IsMatch(line)) w.Bod = true;
+                                string window = txt.Substring(from, to - from);
+                                if (BodWords.IsMatch(window)) w.Bod = true;
                             }
                         }
                     }

@@ -69,16 +69,16 @@ namespace CyreVan.AISearch {
             int mb = Array.FindIndex(ln, l => l.StartsWith("APPENDIX H ", StringComparison.Ordinal)); // Appendix H: knowledge base
             int me = Array.FindLastIndex(ln, l => l.StartsWith("END OF PROMPT", StringComparison.Ordinal));
             int fs = Array.FindIndex(ln, l => l.StartsWith("APPENDIX F ", StringComparison.Ordinal));
-            int bso = Array.FindIndex(ln, l => l == "#BUILD_START");
-            int bso2 = Array.FindIndex(ln, l => l == "#VALIDATE_END");
+            int buildStart = Array.FindIndex(ln, l => l == "#BUILD_START");
+            int validateEnd = Array.FindIndex(ln, l => l == "#VALIDATE_END");
             StringBuilder sb = new StringBuilder();
             bool skipInline = false;
             for (int i = 0; i < ln.Length; i++) {
                 // The span from #BUILD_START through #VALIDATE_END is removed, both marker lines
                 // included, and replaced by one note. It only applies when both markers exist and
                 // are in that order.
-                if (bso >= 0 && bso2 > bso && i >= bso && i <= bso2) {
-                    if (i == bso) {
+                if (buildStart >= 0 && validateEnd > buildStart && i >= buildStart && i <= validateEnd) {
+                    if (i == buildStart) {
                         // state explicitly what was removed, like the Appendix H note,
                         // so the code never silently vanishes from a local paste
                         sb.AppendLine("[build.py and validate.py are not shown here. On this computer they are the AI Search tools write_section and finish_report.]");
