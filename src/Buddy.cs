@@ -144,7 +144,7 @@ namespace CyreVan.AISearch
             // Auto-dismiss allows extra reading time of one second per 45 characters. For example,
             // seconds = 4 with a 90-character body hides the bubble at t + 6.
             hideAt = seconds > 0 ? t + seconds + this.body.Length / 45.0 : -1;
-            Layout2();
+            LayoutBubble();
             if (Visible) Render();
         }
 
@@ -181,7 +181,7 @@ namespace CyreVan.AISearch
                 mirrored = false;
                 Location = new Point(Math.Max(wa.Left, hb.Right - BW - 20), Math.Max(wa.Top, hb.Bottom - BH - 110));
             }
-            Layout2();
+            LayoutBubble();
             if (Visible) Render();
         }
 
@@ -193,7 +193,7 @@ namespace CyreVan.AISearch
         private float CueY { get { return 255.44f; } }
         private RectangleF CueRect { get { return new RectangleF(CueX, CueY, 140 * S, 150 * S); } }
 
-        private void Layout2()
+        private void LayoutBubble()
         {
             lines.Clear();
             choiceR.Clear();
@@ -225,19 +225,19 @@ namespace CyreVan.AISearch
                 List<float> widths = choices.Select(c =>
                     g.MeasureString(c.Label, Theme.Bold, PointF.Empty, StringFormat.GenericTypographic).Width + 28).ToList();
                 var rows = new List<List<int>>();
-                List<int> cur2 = new List<int>();
+                List<int> curRow = new List<int>();
                 float curW = 0;
                 for (int i = 0; i < widths.Count; i++)
                 {
                     // A new row starts when the next choice plus its 8 px gap would exceed the 292
                     // px inner width. The first choice of a row is always placed, however wide it
                     // is.
-                    if (cur2.Count > 0 && curW + 8 + widths[i] > W - Pad * 2)
-                    { rows.Add(cur2); cur2 = new List<int>(); curW = 0; }
-                    curW += (cur2.Count > 0 ? 8 : 0) + widths[i];
-                    cur2.Add(i);
+                    if (curRow.Count > 0 && curW + 8 + widths[i] > W - Pad * 2)
+                    { rows.Add(curRow); curRow = new List<int>(); curW = 0; }
+                    curW += (curRow.Count > 0 ? 8 : 0) + widths[i];
+                    curRow.Add(i);
                 }
-                if (cur2.Count > 0) rows.Add(cur2);
+                if (curRow.Count > 0) rows.Add(curRow);
                 if (rows.Count > 0) textH += 4 + rows.Count * 36;
                 float lastBottom = CueY + 6f - 14f;
                 // The bubble's bottom sits at CueY - 8. Its height is capped so that its top stays
@@ -358,7 +358,7 @@ namespace CyreVan.AISearch
                 using (SolidBrush sh = new SolidBrush(Color.FromArgb(40, Theme.Accent)))
                     g.FillEllipse(sh, x + 6, CueY + 140 * S - 6, 128 * S, 18);
             System.Drawing.Drawing2D.GraphicsState clip = g.Save();
-            g.SetClip(new RectangleF(0, 0, 340, 378));
+            g.SetClip(new RectangleF(0, 0, BW, 378));
             Draw.CueFan(g, x, y, S, angle, emo, blink, true, (float)Math.Min(1, speed / 9.0), Asleep ? 0 : lookX, Asleep ? 0 : lookY);
             g.Restore(clip);
             if (Asleep)

@@ -168,7 +168,7 @@ namespace CyreVan.AISearch
                                 float ly = baseY + 30 + i * 16;
                                 g.DrawLine(lp, cx - 16 - i * 6, ly, cx - 54 - i * 10, ly);
                             }
-                    Draw.CueFan(g, cx, baseY, CueS, angle, shock: t > 0.35 ? 2 : 0, blind: false, glow: true, beam: t > 0.75 ? 1f : 0.2f, beamDx: -2.6f, beamDy: 0.4f);
+                    Draw.CueFan(g, cx, baseY, CueS, angle, mood: t > 0.35 ? 2 : 0, eyesShut: false, glow: true, effort: t > 0.75 ? 1f : 0.2f, lookDx: -2.6f, lookDy: 0.4f);
 
                     if (t > 0.35)
                     {

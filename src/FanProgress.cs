@@ -219,7 +219,7 @@ namespace CyreVan.AISearch {
         if (p.U < 0) p.U = p.U + (float)dt * 90f;
         p.S = Math.Max(0, p.S + (float)(drift * dt));
         // A slow weave across the duct, held inside its walls.
-        p.V = Math.Max(-0.95f, Math.Min(FanS, p.V + (float)(Noise(p.S * 0.012 + p.Seed, t * 0.6) * dt * 0.9)));
+        p.V = Math.Max(-0.95f, Math.Min(0.95f, p.V + (float)(Noise(p.S * 0.012 + p.Seed, t * 0.6) * dt * 0.9)));
         if (p.S > total + 30) parts.RemoveAt(i);
       }
 
@@ -304,7 +304,7 @@ namespace CyreVan.AISearch {
       DrawStatus(g);
 
       RectangleF db = DuctOuter;
-      RectangleF badge = new RectangleF(db.X + FanX, db.Y - 26, 66, 22);
+      RectangleF badge = new RectangleF(db.X + 14f, db.Y - 26, 66, 22);
       using (var p = Draw.Round(badge, 7)) {
         using (var b = new SolidBrush(Theme.Surface2)) g.FillPath(b, p);
         using (var pen = new Pen(Theme.Line2)) g.DrawPath(pen, p);
@@ -412,7 +412,7 @@ namespace CyreVan.AISearch {
 
     void DrawDuct(Graphics g, Color smoke) {
       RectangleF d = DuctOuter;
-      float x0 = LX, x1 = RX, y0 = DropTop, top = IT, h = IB - top, ix = IL, rr = IR;
+      float x0 = LX, y0 = DropTop, top = IT, h = IB - top, rr = IR;
 
       // A fading glow around the duct once the job is done.
       if (doneAt >= 0) {
@@ -477,7 +477,7 @@ namespace CyreVan.AISearch {
             g.FillRectangle(b, front, top, rr + 40 - front, h);
           for (int i = 0; i < 5; i++) {
             double ph = t * (1.3 + 0.25 * i) + i * 1.9;
-            float bx = front - FanX + 9f * (float)Math.Sin(ph) + 4f * (float)Math.Sin(ph * 2.3);
+            float bx = front - 14f + 9f * (float)Math.Sin(ph) + 4f * (float)Math.Sin(ph * 2.3);
             float by = top + h * (0.12f + 0.19f * i) + 3f * (float)Math.Sin(ph * 1.4);
             Puff(g, 0, bx, by, 15 + 5 * (float)Math.Sin(ph * 0.8 + i), 120 * openK * fail);
             Puff(g, 2, bx + 4, by - 2, 8 + 3 * (float)Math.Sin(ph + 1), 45 * openK * fail);
@@ -526,7 +526,7 @@ namespace CyreVan.AISearch {
         g.InterpolationMode = InterpolationMode.Bilinear;
         for (int i = 0; i < 9; i++) {
           double ph = (t * 0.55 + i / 9.0) % 1;
-          Puff(g, 0, CurbX + FanX * (float)(Math.Sin(i * 2.3 + t * 0.8) * ph), 36 - 56 * (float)ph, 6 + 15 * (float)ph,
+          Puff(g, 0, CurbX + 14f * (float)(Math.Sin(i * 2.3 + t * 0.8) * ph), 36 - 56 * (float)ph, 6 + 15 * (float)ph,
             115 * (1 - ph) * body);
         }
         g.InterpolationMode = prev;
@@ -588,7 +588,7 @@ namespace CyreVan.AISearch {
       // changes rolls in from below. Right-aligned as one string so the "%" never moves.
       string prev = pctFrom.ToString(CultureInfo.InvariantCulture), nw = pctTo.ToString(CultureInfo.InvariantCulture);
       int n = Math.Max(prev.Length, nw.Length);
-      string a = prev.PadLeft(n), b2 = nw.PadLeft(n);
+      string oldDigits = prev.PadLeft(n), newDigits = nw.PadLeft(n);
       Font f = Theme.Big;
       StringFormat sf = StringFormat.GenericTypographic;
       float cw = g.MeasureString("0", f, PointF.Empty, sf).Width;
@@ -598,14 +598,14 @@ namespace CyreVan.AISearch {
       for (int i = 0; i < n; i++) {
         GraphicsState gs = g.Save();
         g.SetClip(new RectangleF(x - 2, baseY + 2, cw + 4, ch), CombineMode.Intersect);
-        if (a[i] == b2[i] || k >= 1) {
+        if (oldDigits[i] == newDigits[i] || k >= 1) {
           using (var br = new SolidBrush(Theme.Text))
-            g.DrawString(b2[i].ToString(), f, br, x, baseY, sf);
+            g.DrawString(newDigits[i].ToString(), f, br, x, baseY, sf);
         } else {
           using (var br = new SolidBrush(A(Theme.Text, 255 * (1 - eased))))
-            g.DrawString(a[i].ToString(), f, br, x, baseY - (float)(eased * ch), sf);
+            g.DrawString(oldDigits[i].ToString(), f, br, x, baseY - (float)(eased * ch), sf);
           using (var br = new SolidBrush(A(Theme.Text, 255 * eased)))
-            g.DrawString(b2[i].ToString(), f, br, x, baseY + (float)((1 - eased) * ch), sf);
+            g.DrawString(newDigits[i].ToString(), f, br, x, baseY + (float)((1 - eased) * ch), sf);
         }
         g.Restore(gs);
         x += cw;
