@@ -220,7 +220,7 @@ namespace CyreVan.AISearch
                         }
                         word.Clear(); size = 0; symbol = false;
                     }
-                    else { word.Append(c); double s2 = FPDFText_GetFontSize(tp, i); if (s2 > size) size = s2; }
+                    else { word.Append(c); double charSize = FPDFText_GetFontSize(tp, i); if (charSize > size) size = charSize; }
                 }
                 return best;
             }
@@ -353,8 +353,8 @@ namespace CyreVan.AISearch
             MemoryStream png = new MemoryStream();
             png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
             byte[] header = new byte[13];
-            byte[] bseg = BitConverter.GetBytes(w); Array.Reverse(bseg); Buffer.BlockCopy(bseg, 0, header, 0, 4);
-            byte[] aseg = BitConverter.GetBytes(h); Array.Reverse(aseg); Buffer.BlockCopy(aseg, 0, header, 4, 4);
+            byte[] widthBytes = BitConverter.GetBytes(w); Array.Reverse(widthBytes); Buffer.BlockCopy(widthBytes, 0, header, 0, 4);
+            byte[] heightBytes = BitConverter.GetBytes(h); Array.Reverse(heightBytes); Buffer.BlockCopy(heightBytes, 0, header, 4, 4);
             // Bit depth 8 and colour type 0 (grayscale); compression, filter method and interlace
             // are all 0.
             header[8] = 8; header[9] = 0; header[10] = 0; header[11] = 0; header[12] = 0;

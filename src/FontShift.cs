@@ -61,7 +61,7 @@ namespace CyreVan.AISearch
                 bool numeric = line.All(c => char.IsWhiteSpace(c) || char.IsDigit(c) || char.IsPunctuation(c));
                 if (HasControl(line) && wordsAfter >= wordsBefore || (wordsBefore < 0.5 && wordsAfter > 0.7 && !numeric))
                 {
-                    lines[i] = Shift(line) + lines[i].Substring(line.Length); // keep any trailing \r
+                    lines[i] = shifted + lines[i].Substring(line.Length); // keep any trailing \r
                     changed = true;
                 }
             }

@@ -85,12 +85,12 @@ namespace CyreVan.AISearch {
                 Marshal.Copy(data, buf, 0, n); ms.Write(buf, 0, n); return 1;
             };
             var fw = new FileWrite { version = 1, writeBlock = Marshal.GetFunctionPointerForDelegate(cb) };
-            int version = FPDF_SaveAsCopy(doc, ref fw, 2);
+            int ok = FPDF_SaveAsCopy(doc, ref fw, 2);
             // Keeps the delegate alive until the native save returns. Without this, the garbage
             // collector could collect it and leave Pdfium calling a freed function pointer.
             GC.KeepAlive(cb);
             // A zero result means the save failed, so any bytes already written are discarded.
-            if (version == 0) throw new Exception("the PDF engine could not save the package");
+            if (ok == 0) throw new Exception("the PDF engine could not save the package");
             return ms.ToArray();
         }
 

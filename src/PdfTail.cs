@@ -119,7 +119,7 @@ namespace CyreVan.AISearch {
             // Numbering order matters: outlines root, then one item per good mark, then Info, then
             // link annotations, all before /Size is written.
             int nextObj = size;            // objects we add start at /Size
-            int n0Pages = nextObj++;                // Outlines root
+            int n0Outlines = nextObj++;                // Outlines root
             int n0Items = nextObj; nextObj += good.Count;   // outline items
             int info = nextObj++;                   // Info with Title
             foreach (var grp in (links ?? new List<float[]>()).Where(l =>
@@ -144,11 +144,11 @@ namespace CyreVan.AISearch {
                     string.Join(" ", arefs.Select(i => i + " 0 R")) + "] >>");
             }
             if (good.Count > 0) {
-                emit(n0Pages, "<< /Type /Outlines /First " + n0Items + " 0 R /Last " +
+                emit(n0Outlines, "<< /Type /Outlines /First " + n0Items + " 0 R /Last " +
                      (n0Items + good.Count - 1) + " 0 R /Count " + good.Count + " >>");
                 for (int i = 0; i < good.Count; i++) {
                     var sb = new StringBuilder("<< /Title " + Esc(good[i].Key) +
-                        " /Parent " + n0Pages + " 0 R");
+                        " /Parent " + n0Outlines + " 0 R");
                     // Items form a doubly linked list; the first has no /Prev and the last no
                     // /Next.
                     if (i > 0) sb.Append(" /Prev " + (n0Items + i - 1) + " 0 R");
@@ -172,7 +172,7 @@ namespace CyreVan.AISearch {
             if (good.Count > 0) rootBody = Regex.Replace(rootBody, @"/(Outlines|PageMode)\s+(\d+\s+0\s+R|/\w+)", "").Trim();
             int rdEnd = rootBody.LastIndexOf(">>", StringComparison.Ordinal);
             rootBody = rootBody.Substring(0, rdEnd) +
-                (good.Count > 0 ? " /Outlines " + n0Pages + " 0 R /PageMode /UseOutlines" : "") + " >>";
+                (good.Count > 0 ? " /Outlines " + n0Outlines + " 0 R /PageMode /UseOutlines" : "") + " >>";
             emit(rootRef, rootBody);
 
             // --- incremental xref + trailer ---
