@@ -535,7 +535,7 @@ namespace CyreVan.AISearch
             }
             // Search runs over every category so each category's hit count is known; the checked
             // categories filter afterwards.
-            var hits = Facts.Search(q, 900, (Func<Facts.Code, bool>)null);
+            var hits = Facts.Search(q, 900, null);
             var counts = hits.GroupBy(c => c.Group).ToDictionary(g => g.Key, g => g.Count());
             // Each category shows its number of hits; a checkbox is only
             // redrawn when its text changes.
@@ -566,7 +566,7 @@ namespace CyreVan.AISearch
         {
             // Lines match a query when search finds their code, or else when the words appear in
             // the line's code, group, tags or check text.
-            var hits = q.Length == 0 ? null : new HashSet<string>(Facts.Search(q, 400, (Func<Facts.Code, bool>)null).Select(c => c.Id));
+            var hits = q.Length == 0 ? null : new HashSet<string>(Facts.Search(q, 400, null).Select(c => c.Id));
             string ql = q.ToLowerInvariant();
             lines = job.Lines.Where(l =>
             {

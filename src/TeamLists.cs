@@ -269,7 +269,7 @@ namespace CyreVan.AISearch
                     sheets.Add(new Xlsx.Sheet { Name = k.Sheet, Title = job + ": " + k.Title, Cols = k.Cols, Widths = k.Widths, Rows = body, GroupBy = k.Key == "factory" ? 0 : -1 });
                 }
 
-                string report, suffix;
+                string suffix;
                 string path = Path.Combine(outDir, BookName(job));
                 try
                 {
@@ -303,8 +303,7 @@ namespace CyreVan.AISearch
                     }
                     suffix += " " + dates.Count + " calendar file(s) in '" + DatesFolder(job) + "'.";
                 }
-                report = suffix;
-                return report;
+                return suffix;
             }
             catch (Exception ex) { return " The questions and selections workbook could not be saved (" + ex.Message + ")."; }
         }

@@ -248,7 +248,7 @@ internal static class Facts {
       double s = 0;
       int matched = 0;
       // An exact id gets 1000 and an id prefix 300, so a typed code always tops word-only matches;
-      // line 230 keeps such a prefix hit even when no single word scores.
+      // the check below keeps such a prefix hit even when no single word scores.
       if (h.Id == q) s += 1000; else if (q.Length > 1 && h.Id.StartsWith(q, StringComparison.Ordinal)) s += 300;
       foreach (var w in words) {
         double ws = WordScore(h, w);

@@ -274,8 +274,7 @@ namespace CyreVan.AISearch
                 why = "the link did not return a PDF (it is probably a web page: find the direct PDF link)";
                 return false;
             }
-            string folder = Path.GetDirectoryName(dest);
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(Path.GetDirectoryName(dest));
             string tmp = dest + ".part";
             // The data is written beside the target as .part and opened from there, so an
             // unreadable file never replaces dest.
